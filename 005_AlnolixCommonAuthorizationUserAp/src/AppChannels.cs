@@ -1,0 +1,15 @@
+namespace Alnolix.Common.Authorization.UserApplicationsApiModel
+{
+    /// <summary>
+    /// Release channels; stored as enum names or ordinals depending on serializer settings, so do
+    /// not reorder.
+    /// </summary>
+    public enum AppChannels
+    {
+        Stable,
+        Hotfix,
+        Weekly,
+        Beta,
+        Test
+    }
+}
