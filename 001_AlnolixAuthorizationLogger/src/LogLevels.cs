@@ -5,6 +5,8 @@ namespace Alnolix.Authorization.Logger
     /// </summary>
     public enum LogLevels
     {
+        Warning = -2,
+        Info = -1,
         Standard,
         Verbose,
         Debug,

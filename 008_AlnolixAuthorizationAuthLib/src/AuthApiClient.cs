@@ -224,7 +224,7 @@ namespace Alnolix.Authorization.AuthLib
 
                         // An HTTP 200 can still carry a failed status; the user message has
                         // already been raised by this point.
-                        if (reply.Status == ResponseStatusCodes.Failed)
+                        if (reply.Status == ResponseStatusCodes.Error)
                             throw new FailedApiCallException(reply.ErrorMessage!);
 
                         // Only replies that reach this line update the clock check, so failed

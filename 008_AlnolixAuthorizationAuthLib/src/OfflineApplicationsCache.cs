@@ -50,7 +50,7 @@ namespace Alnolix.Authorization.AuthLib
                     // under a code valid until the 10th ends up valid until the 10th.
                     if (!app.CanUseUntil.HasValue || app.CanUseUntil < cacheContent.TempAccessCode.ValidUntil)
                         app.CanUseUntil = cacheContent.TempAccessCode.ValidUntil;
-                    app.Status = UserApplicationsApiModel.App.AppStatuses.Activated;
+                    app.Status = UserApplicationsApiModel.App.AppStatuses.OK;
                     app.IsSessionRequired = false;
                 }
             }

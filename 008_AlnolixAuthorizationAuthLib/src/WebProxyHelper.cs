@@ -1,5 +1,6 @@
 using System;
 using System.Net;
+using Alnolix.Authorization.AuthLib.Utils;
 using static Alnolix.Authorization.Logger.LogLevels;
 
 namespace Alnolix.Authorization.AuthLib

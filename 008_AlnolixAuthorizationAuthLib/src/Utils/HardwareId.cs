@@ -51,7 +51,7 @@ namespace Alnolix.Authorization.AuthLib.Utils
                         // reads stay cheap.
                         if (lastSaveTime.Value > FixedIdTimestamp)
                         {
-                            var bytes = _localStorage.LoadBytes(ignoreErrors: false, throwOnInvalidContent: true);
+                            var bytes = _localStorage.LoadBytes(throwErrors: true);
                             _fixedId = new Base64UrlByteArrayEncoder().Encode(bytes!);
                             FixedIdTimestamp = lastSaveTime.Value;
                         }
@@ -88,6 +88,14 @@ namespace Alnolix.Authorization.AuthLib.Utils
         internal static void Initialize()
         {
             _localStorage = new(new("66BBE9FA-0F90-4E8B-A6B9-A59AE4564A68"));
+        }
+
+        private static DeviceIdBuilder GetBuilder()
+        {
+            return new DeviceIdBuilder()
+                .AddMachineName()
+                .AddMacAddress(excludeWireless: true, excludeDockerBridge: true)
+                .AddWindowsUsername();
         }
 
         private static DeviceIdBuilder AddWindowsUsername(this DeviceIdBuilder b)
