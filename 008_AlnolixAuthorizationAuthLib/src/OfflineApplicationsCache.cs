@@ -108,7 +108,7 @@ namespace Alnolix.Authorization.AuthLib
 
         private static OfflineApplicationsCacheContent GetCacheContent()
         {
-            var existingCache = _localStorage.Load();
+            var existingCache = _localStorage.Load(true);
             if (existingCache != null)
             {
                 if (VerifySignatures(existingCache))
