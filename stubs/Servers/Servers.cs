@@ -129,7 +129,7 @@ namespace Servers
             if (request.HasEntityBody)
                 received.Add("body=" + new StreamReader(request.InputStream, request.ContentEncoding).ReadToEnd());
 
-            return Refuse(200, $"refused: {request.HttpMethod} {endpoint}; {string.Join("; ", received)}", request.Headers["StubUserMessage"]);
+            return Refuse(200, $"refused: {request.HttpMethod} {request.Url.AbsolutePath}; {string.Join("; ", received)}", request.Headers["StubUserMessage"]);
         }
 
         /// <summary>A ResponseBase reply with the failed status (Error = 1) and the server's UTC time.</summary>

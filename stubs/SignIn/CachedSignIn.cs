@@ -7,7 +7,6 @@
 // with no network, until the access token expires.
 using System;
 using System.Text;
-using System.Text.Json;
 using System.Text.Json.Nodes;
 
 namespace SignIn
