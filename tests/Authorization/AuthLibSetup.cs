@@ -1,6 +1,14 @@
 using System;
+using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
+using System.Threading.Tasks;
 using Alnolix.Authorization.AuthLib;
+using Alnolix.Authorization.AuthLib.Authentication;
+using Alnolix.Authorization.AuthLib.Utils;
+using Alnolix.Authorization.Logger;
+using Servers;
+using SignIn;
 
 namespace VelreTro.Tests.Authorization
 {
@@ -35,5 +43,50 @@ namespace VelreTro.Tests.Authorization
         {
             AuthLibInitializer.Initialize(new TestAuthOptions { DataDir = DataDir }).GetAwaiter().GetResult();
         }
+
+        /// <summary>stubs/Servers on a free loopback port, for the whole run.</summary>
+        public static readonly StubServers Servers = StubServers.Start();
+
+        // Storage ids the library uses (staging where it differs), so a test can look at its files.
+        public const string MsalCacheId = "6605C8DC-5253-4015-9449-A242C716D6F4";
+        public const string OfflineTokensId = "0BDEDED4-05A7-43EC-A125-303457CA3C8A";
+        public const string OfflineCacheId = "C2A7628E-E6A1-4887-9C02-B43B1C54E87E";
+        public const string StoredTimeId = "1DDB3B1A-44B7-4510-863E-BB1C7F0603DA";
+        public const string FixedHardwareIdId = "66BBE9FA-0F90-4E8B-A6B9-A59AE4564A68";
+
+        public static LocalFileStorage Storage(string id) => new LocalFileStorage(new Guid(id));
+
+        /// <summary>
+        /// Signs out, then leaves a cached sign-in (stubs/SignIn) where the library's staging B2C
+        /// client reads its token cache; the next silent sign-in answers from it.
+        /// </summary>
+        public static async Task<(string IdToken, string AccessToken)> PutCachedSignIn(string email = "ann@example.com", string name = "Ann Example")
+        {
+            EnsureInitialized();
+            await UserAuthentication.SignOut();
+            var cache = Storage(MsalCacheId);
+            return CachedSignIn.Put(bytes => cache.SaveBytes(bytes), "YOUR_STAGING_CLIENT_ID",
+                "https://ExampleTenantStaging.b2clogin.com/tfp/ExampleTenantStaging.onmicrosoft.com/B2C_1_JustSignIn",
+                "https://ExampleTenantStaging.onmicrosoft.com/backend/user.access", email, name);
+        }
+
+        /// <summary>Waits up to 10 s for something a file watcher does.</summary>
+        public static async Task<bool> Until(Func<bool> condition)
+        {
+            var watch = Stopwatch.StartNew();
+            while (!condition() && watch.Elapsed < TimeSpan.FromSeconds(10))
+                await Task.Delay(50);
+            return condition();
+        }
+    }
+
+    /// <summary>Collects what the library logs while it lives.</summary>
+    public sealed class LogCapture : IDisposable
+    {
+        private readonly List<string> _lines = new();
+        public LogCapture() => Log.Instance.MessageAdded += Add;
+        private void Add(object sender, LogMessage m) { lock (_lines) _lines.Add(m.Text); }
+        public string Text { get { lock (_lines) return string.Join("\n", _lines); } }
+        public void Dispose() => Log.Instance.MessageAdded -= Add;
     }
 }

@@ -1,0 +1,64 @@
+using System;
+using System.Security.Cryptography;
+using Alnolix.Authorization.UserApplicationsApiModel;
+using Alnolix.Authorization.UserApplicationsApiModel.TempAccess;
+using Alnolix.Authorization.UserApplicationsApiModel.Utils;
+using Xunit;
+
+namespace VelreTro.Tests.Authorization
+{
+    /// <summary>Signing here uses a key each test makes for itself; nothing so signed reaches the auth library.</summary>
+    public class ApiModelTests
+    {
+        [Fact]
+        public void TempAccessCode_RoundTripsWithItsSignature_AndABadCodeIsRefused()
+        {
+            using var rsa = RSA.Create(2048);
+            var token = new TempAccessToken { ValidUntil = new DateTimeOffset(2030, 1, 2, 3, 4, 5, TimeSpan.Zero), RequestCode = "REQ-42" };
+            token.Sign(rsa);
+
+            var parsed = TempAccessToken.ParseCode(token.ToString());
+
+            Assert.Equal((token.ValidUntil, token.RequestCode, token.Signature), (parsed.ValidUntil, parsed.RequestCode, parsed.Signature));
+            Assert.True(parsed.HasValidSignature(rsa, out _));
+            Assert.Throws<ArgumentException>(() => TempAccessToken.ParseCode("not-a-code"));
+        }
+
+        [Fact]
+        public void Signature_Verifies_AndFailsWhenUnsignedOrAFieldChanges()
+        {
+            using var rsa = RSA.Create(2048);
+            var response = new CanUseResponse { CanUseApplication = true, CanUseUntil = DateTimeOffset.UtcNow.AddDays(3) };
+            response.CanUseAddon[Guid.NewGuid()] = true;
+
+            Assert.False(response.HasValidSignature(rsa, out var status));
+            Assert.Equal("not signed", status);
+
+            response.Sign(rsa);
+            Assert.True(response.HasValidSignature(rsa, out status));
+            Assert.Equal("ok", status);
+
+            response.UtcTime = response.UtcTime.AddSeconds(1);
+            Assert.False(response.HasValidSignature(rsa, out status));
+            Assert.Equal("invalid signature", status);
+        }
+
+        [Fact]
+        public void AppVersion_SplitsTheSuffix_KeepsThreeParts_AndComparesByNumber()
+        {
+            var beta = AppVersion.Parse("1.10.2.7-beta");
+            Assert.Equal(new Version(1, 10, 2, 7), beta.FullValue);
+            Assert.Equal(new Version(1, 10, 2), beta.Value);
+            Assert.True(beta.HasSuffix);
+            Assert.Equal("1.10.2-beta", beta.ToString());
+
+            var plain = AppVersion.Parse("1.9");
+            Assert.False(plain.HasSuffix);
+            Assert.Equal("1.9", plain.ToString());
+            Assert.True(beta.Value > plain.Value);
+
+            Assert.False(AppVersion.TryParse("v1.2", out _));
+            Assert.False(AppVersion.TryParse("1", out _));
+        }
+    }
+}
