@@ -1,0 +1,11 @@
+using System;
+
+namespace Alnolix.Updates.UpdatesLib
+{
+    public class UpdatesException : Exception
+    {
+        public UpdatesException(string message) : base(message)
+        {
+        }
+    }
+}
