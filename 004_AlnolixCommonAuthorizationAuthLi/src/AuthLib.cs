@@ -30,6 +30,7 @@ namespace Alnolix.Common.Authorization.AuthLib
 
     public enum WebProxyAuthenticationModes
     {
+        Default = -1,
         None,
         CredentialManager,
         CustomCredentials

@@ -69,7 +69,7 @@ namespace Alnolix.Common.Authorization.AuthLib
 						app.CanUseUntil = content.TempAccessCode.ValidUntil;
 					}
 
-					app.Status = AppStatuses.Normal;
+					app.Status = AppStatuses.OK;
 					app.IsSessionRequired = false;
 				}
 			}

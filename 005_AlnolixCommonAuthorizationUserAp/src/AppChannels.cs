@@ -6,10 +6,15 @@ namespace Alnolix.Common.Authorization.UserApplicationsApiModel
     /// </summary>
     public enum AppChannels
     {
+        Undefined = -1,
         Stable,
         Hotfix,
         Weekly,
         Beta,
-        Test
+        Test,
+        alpha,
+        Internal,
+        devel,
+        localhost
     }
 }

@@ -6,10 +6,17 @@ namespace Alnolix.Common.Logger
         /// <summary>
         /// Order matters: Log filters with &lt;=, so each later value includes all earlier ones.
         /// </summary>
+        Off = -5,
+        Error = -4,
+        Warning = -3,
+        Info = -2,
+        Navigation = -1,
         Standard,
         Verbose,
         Debug,
-        Trace
+        Trace,
+        Fine,
+        FineExceptWarnings
     }
 
     // Generic log writer delegate

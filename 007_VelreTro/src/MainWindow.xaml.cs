@@ -1837,7 +1837,7 @@ namespace VelreTro
             try
             {
                 Log.Instance.WriteAction("Purge offline cache (apps)");
-                OfflineApplicationsCache.Purge(logWriteOperation: true);
+                OfflineApplicationsCache.Purge(throwErrors: false);
             }
             catch (Exception ex)
             {
@@ -1850,7 +1850,7 @@ namespace VelreTro
             try
             {
                 Log.Instance.WriteAction("Purge offline cache (auth)");
-                UserAuthentication.PurgeOfflineCache(logWriteOperation: true);
+                UserAuthentication.PurgeOfflineCache(throwErrors: false);
             }
             catch (Exception ex)
             {

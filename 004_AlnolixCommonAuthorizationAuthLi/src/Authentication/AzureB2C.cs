@@ -244,7 +244,7 @@ namespace Alnolix.Common.Authorization.AuthLib.Authentication
 
         private static byte[] RestoreMsalV3TokenCache()
         {
-            return _localStorage.LoadBytes(synced: true);
+            return _localStorage.LoadBytes(true, false);
         }
 
         private static void SaveMsalV3TokenCache(byte[] token)

@@ -1,7 +1,4 @@
-using Flexinets.Security.Core;
-using Alnolix.Common.Logger.Consts;
 using Alnolix.Common.Logger.Exceptions;
-using Alnolix.Common.Logger.Traces.Catalogues;
 using System.ComponentModel;
 
 namespace Alnolix.Common.Authorization.AuthLib.Debugging

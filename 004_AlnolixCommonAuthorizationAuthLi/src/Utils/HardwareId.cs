@@ -107,6 +107,14 @@ namespace Alnolix.Common.Authorization.AuthLib.Utils
         #endregion
         #region private methods ========================================================================================
 
+        private static DeviceIdBuilder GetBuilder()
+        {
+            return new DeviceIdBuilder()
+                .AddMachineName()
+                .AddMacAddress(excludeWireless: true, excludeDockerBridge: true)
+                .AddWindowsUsername();
+        }
+
         private static DeviceIdBuilder AddWindowsUsername(this DeviceIdBuilder b)
         {
             return b.AddComponent("UserName", new DeviceIdComponent(EnvironmentUtils.GetWindowsUsername()));

@@ -61,7 +61,7 @@ namespace VelreTro.Debugging
                     Manifest = new AppManifest() { ExePath = "TestApp.exe"},
                     Version = "1.0",
                     Icon = new AppFile() { URL = "https://downloads.example/webinstall/test/alnolix.png", Hash = "NbVMPB3TM3kXarVxx+ovEA==" },
-                    Status = AppStatuses.Normal,
+                    Status = AppStatuses.OK,
                     IsSessionRequired = TestAppSessionRequired
                 },
                 new UserApplication()
@@ -72,7 +72,7 @@ namespace VelreTro.Debugging
                     Manifest = new AppManifest() { ExePath = "TestApp.exe"},
                     Version = "1.0",
                     Icon = new AppFile() { URL = "https://downloads.example/webinstall/test/alnolix.png", Hash = "NbVMPB3TM3kXarVxx+ovEA==" },
-                    Status = AppStatuses.Normal,
+                    Status = AppStatuses.OK,
                     IsSessionRequired = TestAppCoreSessionRequired
                 }
             };

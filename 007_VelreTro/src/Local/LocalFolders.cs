@@ -159,7 +159,7 @@ namespace VelreTro.Local
         /// Add-on buckets are stored under the addons folder, all other bucket types directly under
         /// Downloads.
         /// </summary>
-        public static string GetBucketFolder(BucketKey key) => Path.Combine(key.Type == App.BucketTypes.Addons ? Addons : Downloads, key.Id.ToString());
+        public static string GetBucketFolder(BucketKey key) => Path.Combine(key.Type == App.BucketTypes.Addon ? Addons : Downloads, key.Id.ToString());
         public static string GetBucketCurrentFolder(BucketKey key) => Path.Combine(GetBucketFolder(key), "current");
         public static string GetBucketVersionFolder(BucketKey key) => Path.Combine(GetBucketFolder(key), key.Version.ToString());
     }

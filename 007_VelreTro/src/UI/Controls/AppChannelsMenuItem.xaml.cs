@@ -36,8 +36,8 @@ namespace VelreTro.UI.Controls
                     // dev mode setting.
                     Items.Clear();
 
-                    AddChannelItem(AppChannels.release, itemStyle, appVM!);
-                    AddChannelItem(AppChannels.beta, itemStyle, appVM!);
+                    AddChannelItem(AppChannels.Stable, itemStyle, appVM!);
+                    AddChannelItem(AppChannels.Beta, itemStyle, appVM!);
                     AddChannelItem(AppChannels.alpha, itemStyle, appVM!);
 
                     // Dev mode adds the devel and localhost channels and the fixed version entry,

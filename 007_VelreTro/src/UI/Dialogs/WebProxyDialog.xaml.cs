@@ -116,7 +116,7 @@ namespace VelreTro.UI.Dialogs
 			}
 
 
-			public bool ShowCMInfo => _authenticationMode == (int)WebProxyAuthenticationModes.Consolidated;
+			public bool ShowCMInfo => _authenticationMode == (int)WebProxyAuthenticationModes.CredentialManager;
 
 
 			public bool CanEditCredentials => _authenticationMode == (int)WebProxyAuthenticationModes.CustomCredentials;

@@ -52,25 +52,25 @@ public class AppViewModel: INotifyPropertyChanged, IDisposable
     public UserApplication App { get; }
     public bool IsExecutable => !string.IsNullOrEmpty(this.App.Manifest.ExePath);
     public bool HasAddons => this.App.Addons?.Any() ?? false;
-    public bool CanExecute => this.IsExecutable && this.App.Status == AppStatuses.Ok;
+    public bool CanExecute => this.IsExecutable && this.App.Status == AppStatuses.OK;
     
-    public bool NeedsTransfer => this.App.Status == AppStatuses.LicenseAlreadyActivated;
+    public bool NeedsTransfer => this.App.Status == AppStatuses.NeedsRevalidation;
     
-    public bool ShowStatusWarning => this.App.Status != AppStatuses.Ok;
+    public bool ShowStatusWarning => this.App.Status != AppStatuses.OK;
     
     /// <summary>
     /// Statuses without a case, including Ok, give empty text.
     /// </summary>
     public string StatusWarningText => this.App.Status switch {
-        AppStatuses.AccessExpired => "Expired license",
-        AppStatuses.LicenseAlreadyActivated => "License activated on another computer",
-        AppStatuses.LicenseActivatedButRevalidating =>
+        AppStatuses.Expired => "Expired license",
+        AppStatuses.NeedsRevalidation => "License activated on another computer",
+        AppStatuses.IsRevalidating =>
             $"License being transferred ({TransferTimeLeftText})",
         _ => "",
     };
 
     public bool ShowWarningRefresh =>
-        this.App.Status == AppStatuses.LicenseActivatedButRevalidating;
+        this.App.Status == AppStatuses.IsRevalidating;
     
     public string TransferTimeLeftText
     {
@@ -210,7 +210,7 @@ public class AppViewModel: INotifyPropertyChanged, IDisposable
     }
     
     public BucketKey AppBucket => new BucketKey(this.App.BucketId, this.App.Version,
-        BucketTypes.AppFiles);
+        BucketTypes.Application);
 
     public IEnumerable<BucketKey> AddonBuckets =>
         this.App.Addons?.Select(adn =>
@@ -320,7 +320,7 @@ public class AppViewModel: INotifyPropertyChanged, IDisposable
         if (LauncherSettings.Current.ProxyAuthenticationMode != WebProxyAuthenticationModes.Default)
             args.Add($"--{nameof(CommandLineOptions.ProxyAuthenticationMode)}=\"{LauncherSettings.Current.ProxyAuthenticationMode}\"");
         
-        if (LauncherSettings.Current.ProxyAuthenticationMode == WebProxyAuthenticationModes.Custom)
+        if (LauncherSettings.Current.ProxyAuthenticationMode == WebProxyAuthenticationModes.CustomCredentials)
         {
             args.Add($"--{nameof(CommandLineOptions.ProxyUsername)}=\"{LauncherSettings.Current.ProxyUsername}\"");
             args.Add($"--{nameof(CommandLineOptions.ProxyPassword)}=\"{LauncherSettings.Current.ProxyPassword}\"");

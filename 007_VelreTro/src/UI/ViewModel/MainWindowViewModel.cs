@@ -405,7 +405,7 @@ namespace VelreTro.UI.ViewModel
                 // The three Notify calls for this and the two status strings must be repeated
                 // wherever any input changes: sign-in status, IsShowingCachedApps, or the client
                 // list or its clients' properties.
-                return UserAuthentication.Status == AuthenticationStatuses.SignedInOffline
+                return UserAuthentication.Status == AuthenticationStatuses.Offline
                     || IsShowingCachedApps
                     || _connectionClients.Any(c => c.LastCallFailed);
             }
@@ -418,7 +418,7 @@ namespace VelreTro.UI.ViewModel
         {
             Dictionary<string, bool> x = new Dictionary<string, bool>
             {
-                { "Auth", UserAuthentication.Status != AuthenticationStatuses.SignedInOffline },
+                { "Auth", UserAuthentication.Status != AuthenticationStatuses.Offline },
                 { "Apps", !_isShowingCachedApps }
             };
             foreach (var client in _connectionClients)
@@ -540,12 +540,12 @@ namespace VelreTro.UI.ViewModel
                     ? $"{LauncherSettings.Current.ProxyHost}:{LauncherSettings.Current.ProxyPort}"
                     : "OS default";
 
-                // For example, a custom proxy with AutoWindows reads "host:8080 (auth: CM)". Modes
+                // For example, a custom proxy with CredentialManager reads "host:8080 (auth: CM)". Modes
                 // not listed add nothing.
                 string proxyAuthStr = (LauncherSettings.Current.ProxyAuthenticationMode switch
                 {
-                    WebProxyAuthenticationModes.AutoWindows => " (auth: CM)",
-                    WebProxyAuthenticationModes.AutoAsk => " (auth: ***/***)",
+                    WebProxyAuthenticationModes.CredentialManager => " (auth: CM)",
+                    WebProxyAuthenticationModes.CustomCredentials => " (auth: ***/***)",
                     _ => ""
                 });
 

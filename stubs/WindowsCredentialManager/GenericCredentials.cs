@@ -1,0 +1,33 @@
+// Stand-in for the Windows credential-manager wrapper that the Common auth library names
+// (WindowsCredentialManager.GenericCredentials), which is not served. It keeps only what the
+// library calls: new GenericCredentials(target), Load(), UserName and Password, and hands the
+// reading of the generic credential on to Meziantou.Framework.Win32.CredentialManager (Windows only).
+using Meziantou.Framework.Win32;
+
+namespace WindowsCredentialManager
+{
+    public class GenericCredentials
+    {
+        public GenericCredentials(string target)
+        {
+            Target = target;
+        }
+
+        public string Target { get; }
+
+        public string UserName { get; private set; }
+
+        public string Password { get; private set; }
+
+        /// <summary>Reads the generic credential stored under Target; false when there is none.</summary>
+        public bool Load()
+        {
+            var credential = CredentialManager.ReadCredential(Target);
+            if (credential == null)
+                return false;
+            UserName = credential.UserName;
+            Password = credential.Password;
+            return true;
+        }
+    }
+}
