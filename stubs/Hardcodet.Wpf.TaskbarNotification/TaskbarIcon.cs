@@ -1,0 +1,36 @@
+// Stand-in for the Hardcodet.NotifyIcon.Wpf package (not served here). The tray work is done by the
+// served H.NotifyIcon.Wpf, whose TaskbarIcon already has what the XAML sets (IconSource,
+// ToolTipText, LeftClickCommand, Visibility) and ShowCustomBalloon/CloseBalloon; this adds the two
+// members MainWindow calls under their Hardcodet names, ShowBalloonTip and HideBalloonTip, and
+// BalloonIcon.
+using H.NotifyIcon.Core;
+
+namespace Hardcodet.Wpf.TaskbarNotification
+{
+    public enum BalloonIcon
+    {
+        None,
+        Info,
+        Warning,
+        Error,
+    }
+
+    public class TaskbarIcon : H.NotifyIcon.TaskbarIcon
+    {
+        public void ShowBalloonTip(string title, string message, BalloonIcon symbol)
+        {
+            ShowNotification(title, message, symbol switch
+            {
+                BalloonIcon.Info => NotificationIcon.Info,
+                BalloonIcon.Warning => NotificationIcon.Warning,
+                BalloonIcon.Error => NotificationIcon.Error,
+                _ => NotificationIcon.None,
+            });
+        }
+
+        public void HideBalloonTip()
+        {
+            ClearNotifications();
+        }
+    }
+}
