@@ -289,7 +289,7 @@ namespace VelreTro
                     }
                     catch (Exception ex)
                     {
-                        AppUtils.LogAndShowError(ex, "End diagnostic session (exit)", logOnly: true);
+                        AppUtils.LogAndShowError(ex, "End diagnostic session (exit)", silent: true);
                     }
                     finally
                     {
@@ -312,7 +312,7 @@ namespace VelreTro
                     }
                     catch (Exception ex)
                     {
-                        AppUtils.LogAndShowError(ex, "Auto sign out on close", logOnly: true);
+                        AppUtils.LogAndShowError(ex, "Auto sign out on close", silent: true);
                     }
                 }
 
@@ -329,7 +329,7 @@ namespace VelreTro
             }
             catch (Exception ex)
             {
-                AppUtils.LogAndShowError(ex, "Main window closing", logOnly: true);
+                AppUtils.LogAndShowError(ex, "Main window closing", silent: true);
             }
         }
 
@@ -463,7 +463,7 @@ namespace VelreTro
                         }
                         catch (Exception ex)
                         {
-                            AppUtils.LogAndShowError(ex, "Show tray icon balloon", logOnly: true);
+                            AppUtils.LogAndShowError(ex, "Show tray icon balloon", silent: true);
                         }
                     });
                 }
@@ -475,7 +475,7 @@ namespace VelreTro
             }
             catch (Exception ex)
             {
-                AppUtils.LogAndShowError(ex, "Main window state changed", logOnly: true);
+                AppUtils.LogAndShowError(ex, "Main window state changed", silent: true);
             }
         }
 
@@ -1200,7 +1200,7 @@ namespace VelreTro
                     }
                     catch (ConnectionException ex)
                     {
-                        AppUtils.LogAndShowError(ex, "Downloading app files", logOnly: true);
+                        AppUtils.LogAndShowError(ex, "Downloading app files", silent: true);
                         Log.Instance.Write("Connection status: " + _model.ConnectionStatusText);
                         // Offline, the user may still start the app with the files already on
                         // disk; the existence check below still applies.
@@ -1353,7 +1353,7 @@ namespace VelreTro
             }
             catch (Exception ex)
             {
-                AppUtils.LogAndShowError(ex, "Updating log files in running apps", this, logOnly: true);
+                AppUtils.LogAndShowError(ex, "Updating log files in running apps", this, silent: true);
             }
         }
 
@@ -1764,7 +1764,7 @@ namespace VelreTro
             {
                 _model.AutoUpdatesStatus = "Error while checking for updates";
                 // Error dialogs only appear for interactive checks; automatic checks only log.
-                AppUtils.LogAndShowError(ex, "Update check", this, interactiveMode);
+                AppUtils.LogAndShowError(ex, "Update check", this, silent: !interactiveMode);
             }
             finally
             {
@@ -1874,7 +1874,7 @@ namespace VelreTro
                 // AutoUpdateFailed is kept on the App instance and is reported at window init
                 // after a restart.
                 App.Instance.AutoUpdateFailed = true;
-                AppUtils.LogAndShowError(ex, "Restart and update", this, logOnly: !interactiveMode);
+                AppUtils.LogAndShowError(ex, "Restart and update", this, silent: !interactiveMode);
             }
         }
 

@@ -25,6 +25,12 @@ namespace MaterialDesignThemes.Wpf
         Refresh,
         FolderOpen,
         Skull,
+        AlertCircle,
+        ArrowLeft,
+        DotsVertical,
+        Information,
+        Menu,
+        Restart,
     }
 
     public class PackIcon : Control

@@ -29,7 +29,7 @@ namespace VelreTro.Local
             }
             catch (Exception ex)
             {
-                AppUtils.LogAndShowError(ex, $"check app process: {ProcessID}", null, silentLogging: true, LogLevels.Fine);
+                AppUtils.LogAndShowError(ex, $"check app process: {ProcessID}", null, silent: true, LogLevels.Fine);
             }
 
             return false;

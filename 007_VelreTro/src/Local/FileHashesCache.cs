@@ -89,7 +89,7 @@ namespace VelreTro.Local
             }
             catch (Exception ex)
             {
-                AppUtils.LogAndShowError(ex, "save file hashes", silentLogging: true);
+                AppUtils.LogAndShowError(ex, "save file hashes", silent: true);
             }
         }
     }

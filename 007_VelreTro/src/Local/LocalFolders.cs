@@ -1,4 +1,5 @@
 using Alnolix.Common.Authorization.UserApplicationsApiModel;
+using Alnolix.Common.Authorization.UserApplicationsApiModel.App;
 using Alnolix.Common.Logger;
 using VelreTro.Downloads;
 using VelreTro.Utils;
@@ -123,13 +124,13 @@ namespace VelreTro.Local
                     }
                     catch (Exception ex)
                     {
-                        AppUtils.LogAndShowError(ex, "Deleting old log file: " + logFilePath, silentLogging: true);
+                        AppUtils.LogAndShowError(ex, "Deleting old log file: " + logFilePath, silent: true);
                     }
                 }
             }
             catch (Exception ex)
             {
-                AppUtils.LogAndShowError(ex, "Checking old log files", silentLogging: true);
+                AppUtils.LogAndShowError(ex, "Checking old log files", silent: true);
             }
         }
 
@@ -159,7 +160,7 @@ namespace VelreTro.Local
         /// Add-on buckets are stored under the addons folder, all other bucket types directly under
         /// Downloads.
         /// </summary>
-        public static string GetBucketFolder(BucketKey key) => Path.Combine(key.Type == App.BucketTypes.Addon ? Addons : Downloads, key.Id.ToString());
+        public static string GetBucketFolder(BucketKey key) => Path.Combine(key.Type == BucketTypes.Addon ? Addons : Downloads, key.Id.ToString());
         public static string GetBucketCurrentFolder(BucketKey key) => Path.Combine(GetBucketFolder(key), "current");
         public static string GetBucketVersionFolder(BucketKey key) => Path.Combine(GetBucketFolder(key), key.Version.ToString());
     }

@@ -32,7 +32,7 @@ namespace VelreTro.Utils
     }
 
     public static void NavigateToHyperlink(
-      Hyperlink link,
+      this Hyperlink link,
       Window parentWindow = null)
     {
       // A null link logs and opens a null location, which fails inside OpenLocation and is
@@ -193,7 +193,7 @@ namespace VelreTro.Utils
       }
     }
 
-    public static async Task<bool> TryCopyFolderContents(string source, string target)
+    public static async Task<bool> TryCopyFolderContents(this string source, string target)
     {
       try
       {

@@ -32,7 +32,7 @@ namespace VelreTro.UI.Converters
 			{
 				// Logged silently because a converter can run many times during layout and must
 				// not raise dialogs.
-				AppUtils.LogAndShowError(ex, "app icon conversion", silentLog: true);
+				AppUtils.LogAndShowError(ex, "app icon conversion", silent: true);
 			}
 
 			try
@@ -41,7 +41,7 @@ namespace VelreTro.UI.Converters
 			}
 			catch (Exception ex)
 			{
-				AppUtils.LogAndShowError(ex, "default app icon conversion", silentLog: true);
+				AppUtils.LogAndShowError(ex, "default app icon conversion", silent: true);
 			}
 
 			return null;

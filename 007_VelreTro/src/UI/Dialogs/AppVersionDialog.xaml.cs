@@ -10,6 +10,7 @@ using MaterialDesignThemes.Wpf;
 using Alnolix.Common.Authorization.AuthLib;
 using Alnolix.Common.Authorization.AuthLib.Debugging;
 using Alnolix.Common.Authorization.UserApplicationsApiModel;
+using Alnolix.Common.Authorization.UserApplicationsApiModel.App;
 using Alnolix.Common.Authorization.UserApplicationsApiModel.Utils;
 using Alnolix.Common.Logger;
 using VelreTro.Utils;
@@ -68,7 +69,7 @@ namespace VelreTro.UI.Dialogs
                 var items = await GetAvailableVersions();
                 foreach (var item in items)
                 {
-                    var bucketKey = new BucketKey(_model.AppVM.App.BucketId, item.Value.ToString());
+                    var bucketKey = new BucketKey(_model.AppVM.App.BucketId, item.Value.ToString(), BucketTypes.Application);
                     // Items match the saved request by version string. A request without a version
                     // selects nothing here.
                     item.IsSelected = bucketKey.Version == requestedVersion?.Version;
@@ -120,7 +121,7 @@ namespace VelreTro.UI.Dialogs
             }
             catch (Exception exc)
             {
-                AppUtils.LogAndShowError(exc, "App versions: get available versions", errorOnly: true);
+                AppUtils.LogAndShowError(exc, "App versions: get available versions", silent: true);
                 _model.RemoteVersionsNotAvailable = true;
                 MessageBox.Show("Can't get the list of available application versions. Please check your Internet connection.", "Select Application Version", MessageBoxButton.OK, MessageBoxImage.Warning);
 
@@ -198,7 +199,7 @@ namespace VelreTro.UI.Dialogs
                     {
                         foreach (var v in toRemove)
                         {
-                            Directory.Delete(LocalFolders.GetBucketVersionFolder(new BucketKey(_model.AppVM.App.BucketId, v.ToString())), true);
+                            Directory.Delete(LocalFolders.GetBucketVersionFolder(new BucketKey(_model.AppVM.App.BucketId, v.ToString(), BucketTypes.Application)), true);
                         }
                     }
                     else
@@ -269,7 +270,7 @@ namespace VelreTro.UI.Dialogs
                 var currentDir = LocalFolders.GetBucketCurrentFolder(_model.AppVM.AppBucket);
                 foreach (var item in _model.AvailableVersions)
                 {
-                    var versionDir = LocalFolders.GetBucketVersionFolder(new BucketKey(_model.AppVM.App.BucketId, item.Value.ToString()));
+                    var versionDir = LocalFolders.GetBucketVersionFolder(new BucketKey(_model.AppVM.App.BucketId, item.Value.ToString(), BucketTypes.Application));
                     if (item.IsLocked)
                     {
                         if (!Directory.Exists(versionDir))

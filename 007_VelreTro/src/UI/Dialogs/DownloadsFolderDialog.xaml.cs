@@ -1,6 +1,5 @@
 using Alnolix.Common.Logger;
 using VelreTro.Local;
-using VelreTro.UI.Extentions;
 using VelreTro.Utils;
 using System;
 using System.ComponentModel;

@@ -1,5 +1,4 @@
 using Alnolix.Common.Logger.Exceptions;
-using VelreTro.UI.Extentions;
 using VelreTro.Utils;
 using System;
 using System.ComponentModel;

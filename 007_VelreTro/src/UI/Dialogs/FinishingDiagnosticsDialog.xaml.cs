@@ -1,5 +1,4 @@
 using Alnolix.Common.Logger;
-using VelreTro.UI.Extentions;
 using VelreTro.Utils;
 using Microsoft.Win32;
 using System;

@@ -130,7 +130,7 @@ namespace VelreTro.UI.Dialogs
 			}
 			catch (Exception ex)
 			{
-				AppUtils.LogAndShowError(ex, "Temp access: parse", silentLog: true);
+				AppUtils.LogAndShowError(ex, "Temp access: parse", silent: true);
 				MessageBox.Show("The specified Access Code is invalid.",
 					"Temp Access", MessageBoxButton.OK, MessageBoxImage.Warning);
 				return;

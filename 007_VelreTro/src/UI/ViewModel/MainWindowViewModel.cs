@@ -5,10 +5,7 @@ using Alnolix.Common.Authorization.AuthLib.Debugging;
 using Alnolix.Common.Authorization.AuthLib.Utils;
 using VelreTro.Debugging;
 using VelreTro.Local;
-using VelreTro.Logging;
-using VelreTro.RuntimeActions;
-using VelreTro.UI.Toast;
-using VelreTro.Updates;
+using Alnolix.Updates.UpdatesLib;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -16,7 +13,6 @@ using System.Linq;
 using System.Web;
 using System.Windows;
 using System.Windows.Controls;
-using static VelreTro.UI.Common;
 
 namespace VelreTro.UI.ViewModel
 {
@@ -467,7 +463,7 @@ namespace VelreTro.UI.ViewModel
         /// Any channel other than stable shows the warning.
         /// </summary>
         public bool ShowUpdateChannelsWarning
-            => CurrentSettings.AutoUpdatesChannel != Updates.ChannelTypes.stable;
+            => CurrentSettings.AutoUpdatesChannel != UpdateChannels.Normal;
 
         private bool _showDevUpdateChannels;
         public bool ShowDevUpdateChannels
