@@ -121,7 +121,7 @@ namespace Alnolix.Common.Authorization.AuthLib
 
 		private static OfflineApplicationsCacheContent GetCacheContent()
 		{
-			var content = _localStorage.Load();
+			var content = _localStorage.Load(true);
 
 			if (content != null)
 			{

@@ -2,6 +2,7 @@
 // (WindowsCredentialManager.GenericCredentials), which is not served. It keeps only what the
 // library calls: new GenericCredentials(target), Load(), UserName and Password, and hands the
 // reading of the generic credential on to Meziantou.Framework.Win32.CredentialManager (Windows only).
+using System;
 using Meziantou.Framework.Win32;
 
 namespace WindowsCredentialManager
@@ -22,6 +23,8 @@ namespace WindowsCredentialManager
         /// <summary>Reads the generic credential stored under Target; false when there is none.</summary>
         public bool Load()
         {
+            if (!OperatingSystem.IsWindows())
+                throw new PlatformNotSupportedException("The Windows credential manager exists only on Windows.");
             var credential = CredentialManager.ReadCredential(Target);
             if (credential == null)
                 return false;
