@@ -1,0 +1,68 @@
+using System;
+using System.IO;
+using System.Threading.Tasks;
+using Alnolix.Common.Authorization.AuthLib;
+using Alnolix.Common.Authorization.AuthLib.Authentication;
+using Alnolix.Common.Authorization.AuthLib.Utils;
+using Servers;
+using SignIn;
+
+namespace VelreTro.Tests.Common
+{
+    /// <summary>Options as VelreTro's LauncherAuthLibOptions hands them to the library.</summary>
+    public class LauncherLikeOptions : IAlnolixAuthOptions
+    {
+        public Guid AppId { get; set; }
+        public string CountryCode { get; set; }
+        public string DataDir { get; set; }
+        public string AddonsDir { get; set; }
+        public bool NoSession { get; set; }
+        public string DebugSettingsFile { get; set; }
+        public string LogFile { get; set; }
+        public bool ExtendConnectionTimeouts { get; set; }
+        public bool UseCustomProxy { get; set; }
+        public string ProxyHost { get; set; }
+        public int ProxyPort { get; set; }
+        public WebProxyAuthenticationModes ProxyAuthenticationMode { get; set; } = WebProxyAuthenticationModes.Default;
+        public string ProxyUsername { get; set; }
+        public string ProxyPassword { get; set; }
+        public bool UseStagingServices { get; set; }
+        public string StagingApiAddress { get; set; }
+        public bool UseLowercaseProfileName { get; set; }
+    }
+
+    /// <summary>
+    /// Initialises the Common library once per test run in a data folder of its own, with the
+    /// staging services pointed at the loopback stub servers, as VelreTro started with
+    /// --UseStagingServices --StagingApiAddress does.
+    /// </summary>
+    public static class CommonSetup
+    {
+        public static readonly string DataDir = Directory.CreateTempSubdirectory("common-authlib-").FullName;
+        public static readonly string DebugSettingsFile = Path.Combine(DataDir, "debug-settings.json");
+        public static readonly StubServers Servers = StubServers.Start();
+
+        public static readonly LauncherLikeOptions Options = new()
+        {
+            DataDir = DataDir,
+            DebugSettingsFile = DebugSettingsFile,
+            UseStagingServices = true,
+            StagingApiAddress = Servers.ApiAddress.ToString(),
+        };
+
+        public static void EnsureInitialized() => AuthLibInitializer.Initialize(Options).GetAwaiter().GetResult();
+
+        /// <summary>
+        /// Puts a signed-in user into the library's MSAL token cache (the sign-in stand-in) for the
+        /// staging B2C client, then lets the library read its sign-in status.
+        /// </summary>
+        public static async Task SignIn(string email = "user@example.com")
+        {
+            EnsureInitialized();
+            CachedSignIn.Put(bytes => new LocalFileStorage(new Guid("6605C8DC-5253-4015-9449-A242C716D6F4")).SaveBytes(bytes),
+                "YOUR_STAGING_CLIENT_ID", "https://RapidPlanStaging.b2clogin.com/tfp/RapidPlanStaging.onmicrosoft.com/B2C_1_JustSignIn",
+                "https://RapidPlanStaging.onmicrosoft.com/backend/user.access", email, "Test User");
+            await UserAuthentication.UpdateSignInStatus();
+        }
+    }
+}

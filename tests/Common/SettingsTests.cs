@@ -1,0 +1,128 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Text.RegularExpressions;
+using System.Threading.Tasks;
+using Alnolix.Common.Authorization.AuthLib;
+using Alnolix.Common.Authorization.AuthLib.Data;
+using Alnolix.Common.Authorization.AuthLib.Debugging;
+using Alnolix.Common.Authorization.AuthLib.Exceptions;
+using Alnolix.Common.Logger.Exceptions;
+using Xunit;
+
+namespace VelreTro.Tests.Common
+{
+    public class CommonWebProxyTests
+    {
+        [Fact]
+        public void CreateWebProxyInstance_KeepsTheDefault_OrMakesTheCustomProxyWithItsCredentials()
+        {
+            var systemProxy = new WebProxy("http://127.0.0.1:3128");
+            var options = new LauncherLikeOptions();
+            Assert.Same(systemProxy, options.CreateWebProxyInstance(systemProxy));
+            Assert.Null(systemProxy.Credentials);
+
+            options.UseCustomProxy = true;
+            options.ProxyHost = "127.0.0.1";
+            options.ProxyPort = 8080;
+            options.ProxyAuthenticationMode = WebProxyAuthenticationModes.None;
+            var custom = Assert.IsType<WebProxy>(options.CreateWebProxyInstance(systemProxy));
+            Assert.Equal(new Uri("http://127.0.0.1:8080/"), custom.Address);
+            Assert.True(custom.BypassProxyOnLocal);
+            Assert.Null(custom.Credentials);
+
+            options.ProxyAuthenticationMode = WebProxyAuthenticationModes.CustomCredentials;
+            options.ProxyUsername = "john";
+            options.ProxyPassword = "p w";
+            var credentials = Assert.IsType<NetworkCredential>(options.CreateWebProxyInstance().Credentials);
+            Assert.Equal(("john", "p w"), (credentials.UserName, credentials.Password));
+        }
+
+        [Fact]
+        public void HideWebProxyCredentials_MasksQuotedAndPlainValues()
+        {
+            Assert.Equal("--UseCustomProxy --ProxyUsername=\"***\" --ProxyPassword=\"***\" --LogFile=\"a b\"",
+                "--UseCustomProxy --ProxyUsername=\"john doe\" --ProxyPassword=\"p w\" --LogFile=\"a b\"".HideWebProxyCredentials());
+            Assert.Equal("--ProxyUsername=*** --ProxyPassword=*** file", "--ProxyUsername=john --ProxyPassword=secret file".HideWebProxyCredentials());
+            Assert.Equal("--ProxyUsername=\"\" --NoSession", "--ProxyUsername=\"\" --NoSession".HideWebProxyCredentials());
+        }
+    }
+
+    public class CommonDebugSettingsTests
+    {
+        [Fact]
+        public async Task DebugSettingsFile_IsFollowed_AndCanForceTheApiOffline()
+        {
+            await CommonSetup.SignIn();
+            var settings = FileSynchronizedSettings<AuthLibDebugSettings>.Current;
+            File.WriteAllText(CommonSetup.DebugSettingsFile, "{ \"ForceApiOffline\": true }");
+            try
+            {
+                await WaitFor(() => settings.ForceApiOffline);
+                using var client = new AuthApiClient("VelreTro 1.0.0", true, CommonSetup.Options.StagingApiAddress);
+                var ex = await Assert.ThrowsAsync<FailedApiCallException>(() => client.GetUserApplications());
+                Assert.IsType<ForceOfflineException>(ex.HttpException);
+                Assert.Equal("Debug: ForceApiOffline", ex.ShortLogMessage);
+            }
+            finally
+            {
+                File.Delete(CommonSetup.DebugSettingsFile);
+                await WaitFor(() => !settings.ForceApiOffline);
+            }
+        }
+
+        [Fact]
+        public void ThrowIfForceOffline_ThrowsForItsOwnSwitch_AndForEverySwitchWhenFullyOffline()
+        {
+            var settings = new AuthLibDebugSettings { ForceAuthOffline = true };
+            settings.ThrowIfForceOffline(nameof(AuthLibDebugSettings.ForceApiOffline));
+            Assert.Equal("ForceAuthOffline", Assert.Throws<ForceOfflineException>(() => settings.ThrowIfForceOffline("ForceAuthOffline")).Message);
+
+            settings.ForceFullOffline = true;
+            Assert.Equal("ForceFullOffline", Assert.Throws<ForceOfflineException>(() => settings.ThrowIfForceOffline("ForceTimeOffline")).Message);
+        }
+
+        private static async Task WaitFor(Func<bool> condition)
+        {
+            for (var i = 0; i < 100 && !condition(); i++)
+                await Task.Delay(100);
+            Assert.True(condition());
+        }
+    }
+
+    public class CommonCommandLineTests
+    {
+        /// <summary>Splits a command line into arguments as Windows does for quoted values.</summary>
+        private static string[] Split(string line) =>
+            Regex.Matches(line, "(?:\"[^\"]*\"|[^\\s\"])+").Select(m => m.Value.Replace("\"", "")).ToArray();
+
+        [Fact]
+        public void CommandLine_WrittenAsTheLauncherWritesIt_ReadsBackAsTheSameOptions()
+        {
+            var appId = Guid.NewGuid();
+            // as AppViewModel.GetExecuteArguments writes it, with a user argument and a file to open
+            var line = $"--AppId=\"{appId}\" --DataDir=\"/data/Velre Tro\" --AddonsDir=\"/data/addons\" --DebugSettingsFile=\"/data/debug.json\" "
+                + "--LogFile=\"/logs/app 1.log.txt\" --UseStagingServices --StagingApiAddress=\"http://127.0.0.1:5000/UserApplications/\" --NoSession "
+                + "--CountryCode=\"CZ\" --ExtendConnectionTimeouts --UseCustomProxy --ProxyHost=\"127.0.0.1\" --ProxyPort=\"3128\" "
+                + "--ProxyAuthenticationMode=\"CustomCredentials\" --ProxyUsername=\"john\" --ProxyPassword=\"p w\" --UseLowercaseProfileName -fullscreen \"/files/a b.txt\"";
+
+            IAlnolixAuthOptions options = CommandLineOptions.Parse(Split(line));
+            Assert.Equal(appId, options.AppId);
+            Assert.Equal(("/data/Velre Tro", "/data/addons", "/data/debug.json", "/logs/app 1.log.txt"),
+                (options.DataDir, options.AddonsDir, options.DebugSettingsFile, options.LogFile));
+            Assert.Equal((true, "http://127.0.0.1:5000/UserApplications/", true, "CZ", true),
+                (options.UseStagingServices, options.StagingApiAddress, options.NoSession, options.CountryCode, options.ExtendConnectionTimeouts));
+            Assert.Equal((true, "127.0.0.1", 3128, WebProxyAuthenticationModes.CustomCredentials, "john", "p w", true),
+                (options.UseCustomProxy, options.ProxyHost, options.ProxyPort, options.ProxyAuthenticationMode, options.ProxyUsername, options.ProxyPassword, options.UseLowercaseProfileName));
+            Assert.Equal("john", ((NetworkCredential)options.CreateWebProxyInstance().Credentials).UserName);
+
+            // the launcher leaves the mode out for Default and then asks for default credentials
+            var defaults = CommandLineOptions.Parse(Split($"--AppId=\"{appId}\" --ProxyUseDefaultCredentials"));
+            Assert.Equal((WebProxyAuthenticationModes.Default, true, false, null),
+                (defaults.ProxyAuthenticationMode, defaults.ProxyUseDefaultCredentials, defaults.UseStagingServices, defaults.StagingApiAddress));
+
+            Assert.Throws<ArgumentException>(() => CommandLineOptions.Parse(Split("--AppId=\"not a guid\"")));
+        }
+    }
+}

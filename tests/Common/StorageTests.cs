@@ -1,0 +1,113 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
+using Alnolix.Common.Authorization.AuthLib;
+using Alnolix.Common.Authorization.AuthLib.Utils;
+using Alnolix.Common.Authorization.UserApplicationsApiModel;
+using Alnolix.Common.Authorization.UserApplicationsApiModel.App;
+using Alnolix.Common.Authorization.UserApplicationsApiModel.TempAccess;
+using Alnolix.Common.Logger;
+using Xunit;
+
+namespace VelreTro.Tests.Common
+{
+    public class CommonStorageTests
+    {
+        private static readonly LocalFileStorage OfflineCacheFile = new(Guid.Parse("C2A7628E-E6A1-4887-9C02-B43B1C54E87E"));
+
+        [Fact]
+        public void LocalFileStorage_KeepsBytesEncrypted_ForThisUserOnly()
+        {
+            CommonSetup.EnsureInitialized();
+            var id = Guid.NewGuid();
+            Assert.Null(new LocalFileStorage(id).LoadBytes(checkExists: true));
+            new LocalFileStorage(id).SaveBytes(Encoding.UTF8.GetBytes("secret value"));
+
+            Assert.Equal("secret value", Encoding.UTF8.GetString(new LocalFileStorage(id).LoadBytes()));
+            Assert.DoesNotContain(Directory.GetFiles(CommonSetup.DataDir), f => File.ReadAllText(f).Contains("secret value"));
+
+            // another user: the protection keys off the user's local application data
+            var dataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory("other-user-").FullName);
+            try
+            {
+                Assert.ThrowsAny<CryptographicException>(() => new LocalFileStorage(id).LoadBytes());
+                Assert.Null(new LocalFileStorage(id).LoadBytes(throwErrors: false));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("XDG_DATA_HOME", dataHome);
+            }
+        }
+
+        [Fact]
+        public void HardwareId_FixedIdStandsInForTheDefaultUntilDeleted()
+        {
+            CommonSetup.EnsureInitialized();
+            HardwareId.DeleteFixedId();
+            var defaultId = HardwareId.DefaultId;
+            Assert.False(string.IsNullOrEmpty(defaultId));
+            Assert.Equal(defaultId, HardwareId.Current);
+
+            HardwareId.GenerateNewFixedId();
+            Assert.Equal(22, HardwareId.Current.Length);
+            Assert.NotEqual(defaultId, HardwareId.Current);
+
+            HardwareId.DeleteFixedId();
+            Assert.Equal(defaultId, HardwareId.Current);
+        }
+
+        [Fact]
+        public void OfflineCache_IsEmptyWithoutAFile_AndRefusesWhatThePlaceholderKeyCannotVerify()
+        {
+            CommonSetup.EnsureInitialized();
+            OfflineApplicationsCache.Purge();
+            Assert.Null(OfflineApplicationsCache.GetApplications());
+
+            var signature = Convert.ToBase64String(new byte[256]);
+            Assert.True(OfflineApplicationsCache.TrySave(new GetApplicationsResponse
+            {
+                Applications = new[] { new UserApplication { Id = Guid.NewGuid(), Status = AppStatuses.OK } },
+                Signature = signature,
+            }));
+            Assert.True(OfflineCacheFile.Exists());
+            Assert.Null(OfflineApplicationsCache.GetApplications());
+            Assert.False(OfflineCacheFile.Exists());
+            Assert.Contains("invalid S (apps): invalid signature", Log.Instance.GetAllText());
+
+            // a temp access code as the user pastes it
+            var code = new TempAccessToken { ValidUntil = DateTimeOffset.UtcNow.AddHours(24), RequestCode = "REQ-42", Signature = signature }.ToString();
+            var token = TempAccessToken.ParseCode(code);
+            Assert.Equal("REQ-42", token.RequestCode);
+            Assert.False(token.HasValidSignature(AlnolixAuthKeyHelper.RSA, out var status));
+            Assert.Equal("invalid signature", status);
+            Assert.True(OfflineApplicationsCache.TrySave(token));
+            Assert.Null(OfflineApplicationsCache.GetApplications());
+            Assert.Contains("invalid S (temp): invalid signature", Log.Instance.GetAllText());
+            Assert.Throws<ArgumentException>(() => TempAccessToken.ParseCode("not-a-code"));
+        }
+
+        [Fact]
+        public void TimeChecker_AtStart_PurgesTheOfflineCacheWhenTheStoredTimeIsAhead()
+        {
+            CommonSetup.EnsureInitialized();
+            var storedTime = new LocalFileJsonStorage<DateTime>(new Guid("1DDB3B1A-44B7-4510-863E-BB1C7F0603DA"));
+            foreach (var (time, setBack) in new[] { (DateTime.Now.AddMinutes(-5), false), (DateTime.Now.AddDays(1), true) })
+            {
+                storedTime.Save(time);
+                OfflineApplicationsCache.TrySave(new GetApplicationsResponse());
+                var logged = Log.Instance.GetAllText().Length;
+
+                // the launcher starts again
+                AuthLibInitializer.Dispose();
+                AuthLibInitializer.IsInitialized = false;
+                CommonSetup.EnsureInitialized();
+
+                Assert.Equal(setBack, Log.Instance.GetAllText().Substring(logged).Contains("TC:INVALID, str check invalid"));
+                Assert.Equal(!setBack, OfflineCacheFile.Exists());
+            }
+        }
+    }
+}
