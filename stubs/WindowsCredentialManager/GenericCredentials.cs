@@ -23,7 +23,7 @@ namespace WindowsCredentialManager
         /// <summary>Reads the generic credential stored under Target; false when there is none.</summary>
         public bool Load()
         {
-            if (!OperatingSystem.IsWindows())
+            if (!OperatingSystem.IsWindowsVersionAtLeast(5, 1, 2600))
                 throw new PlatformNotSupportedException("The Windows credential manager exists only on Windows.");
             var credential = CredentialManager.ReadCredential(Target);
             if (credential == null)
