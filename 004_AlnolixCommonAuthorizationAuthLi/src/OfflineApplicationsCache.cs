@@ -69,7 +69,7 @@ namespace Alnolix.Common.Authorization.AuthLib
 						app.CanUseUntil = content.TempAccessCode.ValidUntil;
 					}
 
-					app.Status = AppStatuses.Normal;
+					app.Status = AppStatuses.OK;
 					app.IsSessionRequired = false;
 				}
 			}
@@ -121,7 +121,7 @@ namespace Alnolix.Common.Authorization.AuthLib
 
 		private static OfflineApplicationsCacheContent GetCacheContent()
 		{
-			var content = _localStorage.Load();
+			var content = _localStorage.Load(true);
 
 			if (content != null)
 			{

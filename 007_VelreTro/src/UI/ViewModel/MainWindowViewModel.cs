@@ -5,10 +5,7 @@ using Alnolix.Common.Authorization.AuthLib.Debugging;
 using Alnolix.Common.Authorization.AuthLib.Utils;
 using VelreTro.Debugging;
 using VelreTro.Local;
-using VelreTro.Logging;
-using VelreTro.RuntimeActions;
-using VelreTro.UI.Toast;
-using VelreTro.Updates;
+using Alnolix.Updates.UpdatesLib;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -16,7 +13,6 @@ using System.Linq;
 using System.Web;
 using System.Windows;
 using System.Windows.Controls;
-using static VelreTro.UI.Common;
 
 namespace VelreTro.UI.ViewModel
 {
@@ -405,7 +401,7 @@ namespace VelreTro.UI.ViewModel
                 // The three Notify calls for this and the two status strings must be repeated
                 // wherever any input changes: sign-in status, IsShowingCachedApps, or the client
                 // list or its clients' properties.
-                return UserAuthentication.Status == AuthenticationStatuses.SignedInOffline
+                return UserAuthentication.Status == AuthenticationStatuses.Offline
                     || IsShowingCachedApps
                     || _connectionClients.Any(c => c.LastCallFailed);
             }
@@ -418,7 +414,7 @@ namespace VelreTro.UI.ViewModel
         {
             Dictionary<string, bool> x = new Dictionary<string, bool>
             {
-                { "Auth", UserAuthentication.Status != AuthenticationStatuses.SignedInOffline },
+                { "Auth", UserAuthentication.Status != AuthenticationStatuses.Offline },
                 { "Apps", !_isShowingCachedApps }
             };
             foreach (var client in _connectionClients)
@@ -467,7 +463,7 @@ namespace VelreTro.UI.ViewModel
         /// Any channel other than stable shows the warning.
         /// </summary>
         public bool ShowUpdateChannelsWarning
-            => CurrentSettings.AutoUpdatesChannel != Updates.ChannelTypes.stable;
+            => CurrentSettings.AutoUpdatesChannel != UpdateChannels.Normal;
 
         private bool _showDevUpdateChannels;
         public bool ShowDevUpdateChannels
@@ -540,12 +536,12 @@ namespace VelreTro.UI.ViewModel
                     ? $"{LauncherSettings.Current.ProxyHost}:{LauncherSettings.Current.ProxyPort}"
                     : "OS default";
 
-                // For example, a custom proxy with AutoWindows reads "host:8080 (auth: CM)". Modes
+                // For example, a custom proxy with CredentialManager reads "host:8080 (auth: CM)". Modes
                 // not listed add nothing.
                 string proxyAuthStr = (LauncherSettings.Current.ProxyAuthenticationMode switch
                 {
-                    WebProxyAuthenticationModes.AutoWindows => " (auth: CM)",
-                    WebProxyAuthenticationModes.AutoAsk => " (auth: ***/***)",
+                    WebProxyAuthenticationModes.CredentialManager => " (auth: CM)",
+                    WebProxyAuthenticationModes.CustomCredentials => " (auth: ***/***)",
                     _ => ""
                 });
 
