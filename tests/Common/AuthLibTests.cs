@@ -5,6 +5,7 @@ using System.Net.Sockets;
 using System.Threading.Tasks;
 using Alnolix.Common.Authorization.AuthLib;
 using Alnolix.Common.Authorization.AuthLib.Authentication;
+using Alnolix.Common.Authorization.AuthLib.Data;
 using Alnolix.Common.Authorization.AuthLib.Debugging;
 using Alnolix.Common.Authorization.AuthLib.Exceptions;
 using Alnolix.Common.Authorization.AuthLib.Utils;
@@ -25,7 +26,7 @@ namespace VelreTro.Tests.Common
             Assert.NotNull(AlnolixAuthKeyHelper.RSA);
             Assert.False(EnvironmentUtils.UseLowercaseUsername);
 
-            await AuthLibInitializer.Initialize(new LauncherLikeOptions { DataDir = "elsewhere", UseLowercaseProfileName = true });
+            await AuthLibInitializer.Initialize(new CommandLineOptions { DataDir = "elsewhere", UseLowercaseProfileName = true });
             Assert.Equal(CommonSetup.DataDir, LocalFileStorage.DataDir);
             Assert.False(EnvironmentUtils.UseLowercaseUsername);
             Assert.Contains("auth lib init: already initialized", Log.Instance.GetAllText());

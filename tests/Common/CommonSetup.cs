@@ -3,34 +3,13 @@ using System.IO;
 using System.Threading.Tasks;
 using Alnolix.Common.Authorization.AuthLib;
 using Alnolix.Common.Authorization.AuthLib.Authentication;
+using Alnolix.Common.Authorization.AuthLib.Data;
 using Alnolix.Common.Authorization.AuthLib.Utils;
 using Servers;
 using SignIn;
 
 namespace VelreTro.Tests.Common
 {
-    /// <summary>Options as VelreTro's LauncherAuthLibOptions hands them to the library.</summary>
-    public class LauncherLikeOptions : IAlnolixAuthOptions
-    {
-        public Guid AppId { get; set; }
-        public string CountryCode { get; set; }
-        public string DataDir { get; set; }
-        public string AddonsDir { get; set; }
-        public bool NoSession { get; set; }
-        public string DebugSettingsFile { get; set; }
-        public string LogFile { get; set; }
-        public bool ExtendConnectionTimeouts { get; set; }
-        public bool UseCustomProxy { get; set; }
-        public string ProxyHost { get; set; }
-        public int ProxyPort { get; set; }
-        public WebProxyAuthenticationModes ProxyAuthenticationMode { get; set; } = WebProxyAuthenticationModes.Default;
-        public string ProxyUsername { get; set; }
-        public string ProxyPassword { get; set; }
-        public bool UseStagingServices { get; set; }
-        public string StagingApiAddress { get; set; }
-        public bool UseLowercaseProfileName { get; set; }
-    }
-
     /// <summary>
     /// Initialises the Common library once per test run in a data folder of its own, with the
     /// staging services pointed at the loopback stub servers, as VelreTro started with
@@ -42,7 +21,11 @@ namespace VelreTro.Tests.Common
         public static readonly string DebugSettingsFile = Path.Combine(DataDir, "debug-settings.json");
         public static readonly StubServers Servers = StubServers.Start();
 
-        public static readonly LauncherLikeOptions Options = new()
+        /// <summary>
+        /// As VelreTro's LauncherAuthLibOptions fills them (its members are those of
+        /// CommandLineOptions, which is why the tests use that class).
+        /// </summary>
+        public static readonly CommandLineOptions Options = new()
         {
             DataDir = DataDir,
             DebugSettingsFile = DebugSettingsFile,

@@ -19,7 +19,7 @@ namespace VelreTro.Tests.Common
         public void CreateWebProxyInstance_KeepsTheDefault_OrMakesTheCustomProxyWithItsCredentials()
         {
             var systemProxy = new WebProxy("http://127.0.0.1:3128");
-            var options = new LauncherLikeOptions();
+            var options = new CommandLineOptions();
             Assert.Same(systemProxy, options.CreateWebProxyInstance(systemProxy));
             Assert.Null(systemProxy.Credentials);
 
