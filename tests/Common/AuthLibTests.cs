@@ -85,9 +85,9 @@ namespace VelreTro.Tests.Common
             };
             var calls = new (Func<Task>, string)[]
             {
-                (() => client.GetUserApplications(versions, true), $"GET ; token={UserAuthentication.AccessToken}; hardwareId={HardwareId.Current}; versions={appId},Beta;{pinnedId},1.2.3"),
-                (() => client.UpdateHardwareId(appId, true), $"POST updateHardwareId; token={UserAuthentication.AccessToken}; hardwareId={HardwareId.Current}; applicationId={appId}"),
-                (() => client.GetBucketVersions(appId, true), $"GET versions; token={UserAuthentication.AccessToken}; hardwareId={HardwareId.Current}; bucketId={appId}"),
+                (() => client.GetUserApplications(versions, true), $"GET /UserApplications/; token={UserAuthentication.AccessToken}; hardwareId={HardwareId.Current}; versions={appId},Beta;{pinnedId},1.2.3"),
+                (() => client.UpdateHardwareId(appId, true), $"POST /UserApplications/updateHardwareId; token={UserAuthentication.AccessToken}; hardwareId={HardwareId.Current}; applicationId={appId}"),
+                (() => client.GetBucketVersions(appId, true), $"GET /UserApplications/versions; token={UserAuthentication.AccessToken}; hardwareId={HardwareId.Current}; bucketId={appId}"),
             };
             foreach (var (call, received) in calls)
             {
