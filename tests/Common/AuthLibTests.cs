@@ -5,6 +5,7 @@ using System.Net.Sockets;
 using System.Threading.Tasks;
 using Alnolix.Common.Authorization.AuthLib;
 using Alnolix.Common.Authorization.AuthLib.Authentication;
+using Alnolix.Common.Authorization.AuthLib.Data;
 using Alnolix.Common.Authorization.AuthLib.Debugging;
 using Alnolix.Common.Authorization.AuthLib.Exceptions;
 using Alnolix.Common.Authorization.AuthLib.Utils;
@@ -25,7 +26,7 @@ namespace VelreTro.Tests.Common
             Assert.NotNull(AlnolixAuthKeyHelper.RSA);
             Assert.False(EnvironmentUtils.UseLowercaseUsername);
 
-            await AuthLibInitializer.Initialize(new LauncherLikeOptions { DataDir = "elsewhere", UseLowercaseProfileName = true });
+            await AuthLibInitializer.Initialize(new CommandLineOptions { DataDir = "elsewhere", UseLowercaseProfileName = true });
             Assert.Equal(CommonSetup.DataDir, LocalFileStorage.DataDir);
             Assert.False(EnvironmentUtils.UseLowercaseUsername);
             Assert.Contains("auth lib init: already initialized", Log.Instance.GetAllText());
@@ -84,9 +85,9 @@ namespace VelreTro.Tests.Common
             };
             var calls = new (Func<Task>, string)[]
             {
-                (() => client.GetUserApplications(versions, true), $"GET ; token={UserAuthentication.AccessToken}; hardwareId={HardwareId.Current}; versions={appId},Beta;{pinnedId},1.2.3"),
-                (() => client.UpdateHardwareId(appId, true), $"POST updateHardwareId; token={UserAuthentication.AccessToken}; hardwareId={HardwareId.Current}; applicationId={appId}"),
-                (() => client.GetBucketVersions(appId, true), $"GET versions; token={UserAuthentication.AccessToken}; hardwareId={HardwareId.Current}; bucketId={appId}"),
+                (() => client.GetUserApplications(versions, true), $"GET /UserApplications/; token={UserAuthentication.AccessToken}; hardwareId={HardwareId.Current}; versions={appId},Beta;{pinnedId},1.2.3"),
+                (() => client.UpdateHardwareId(appId, true), $"POST /UserApplications/updateHardwareId; token={UserAuthentication.AccessToken}; hardwareId={HardwareId.Current}; applicationId={appId}"),
+                (() => client.GetBucketVersions(appId, true), $"GET /UserApplications/versions; token={UserAuthentication.AccessToken}; hardwareId={HardwareId.Current}; bucketId={appId}"),
             };
             foreach (var (call, received) in calls)
             {
