@@ -1837,7 +1837,7 @@ namespace VelreTro
             try
             {
                 Log.Instance.WriteAction("Purge offline cache (apps)");
-                OfflineApplicationsCache.Purge(throwErrors: false);
+                OfflineApplicationsCache.Purge(throwErrors: true);
             }
             catch (Exception ex)
             {
@@ -1850,7 +1850,7 @@ namespace VelreTro
             try
             {
                 Log.Instance.WriteAction("Purge offline cache (auth)");
-                UserAuthentication.PurgeOfflineCache(throwErrors: false);
+                UserAuthentication.PurgeOfflineCache(throwErrors: true);
             }
             catch (Exception ex)
             {

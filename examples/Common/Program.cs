@@ -16,7 +16,7 @@ using Alnolix.Common.Authorization.UserApplicationsApiModel.App;
 using SignIn;
 
 var options = CommandLineOptions.Parse(args);
-options.DataDir ??= Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "velretro-common-example")).FullName;
+options.DataDir ??= Directory.CreateTempSubdirectory("common-example-").FullName;
 await AuthLibInitializer.Initialize(options);
 
 await UserAuthentication.UpdateSignInStatus();

@@ -13,16 +13,16 @@ namespace GuerrillaNtp
     {
         private static readonly DateTime Epoch = new DateTime(1900, 1, 1, 0, 0, 0, DateTimeKind.Utc);
 
+        private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(1);
+
         private readonly IPEndPoint _endpoint;
 
-        public NtpClient(IPAddress address, int port = 123)
+        public NtpClient(IPAddress address)
         {
-            _endpoint = new IPEndPoint(address, port);
+            _endpoint = new IPEndPoint(address, 123);
         }
 
-        public TimeSpan Timeout { get; set; } = TimeSpan.FromSeconds(1);
-
-        public async Task<NtpClock> QueryAsync(CancellationToken token = default)
+        public async Task<NtpClock> QueryAsync()
         {
             using var udp = new UdpClient(_endpoint.AddressFamily);
             udp.Connect(_endpoint);
@@ -33,8 +33,7 @@ namespace GuerrillaNtp
             var sent = DateTime.UtcNow;
             WriteTimestamp(request, 40, sent);
 
-            using var timeout = CancellationTokenSource.CreateLinkedTokenSource(token);
-            timeout.CancelAfter(Timeout);
+            using var timeout = new CancellationTokenSource(Timeout);
             await udp.SendAsync(request, timeout.Token);
             var result = await udp.ReceiveAsync(timeout.Token);
             var received = DateTime.UtcNow;

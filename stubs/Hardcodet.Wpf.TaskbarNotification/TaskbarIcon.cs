@@ -9,23 +9,14 @@ namespace Hardcodet.Wpf.TaskbarNotification
 {
     public enum BalloonIcon
     {
-        None,
         Info,
-        Warning,
-        Error,
     }
 
     public class TaskbarIcon : H.NotifyIcon.TaskbarIcon
     {
         public void ShowBalloonTip(string title, string message, BalloonIcon symbol)
         {
-            ShowNotification(title, message, symbol switch
-            {
-                BalloonIcon.Info => NotificationIcon.Info,
-                BalloonIcon.Warning => NotificationIcon.Warning,
-                BalloonIcon.Error => NotificationIcon.Error,
-                _ => NotificationIcon.None,
-            });
+            ShowNotification(title, message, NotificationIcon.Info);
         }
 
         public void HideBalloonTip()

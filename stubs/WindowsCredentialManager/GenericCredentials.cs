@@ -9,28 +9,25 @@ namespace WindowsCredentialManager
 {
     public class GenericCredentials
     {
+        private readonly string _target;
+
         public GenericCredentials(string target)
         {
-            Target = target;
+            _target = target;
         }
-
-        public string Target { get; }
 
         public string UserName { get; private set; }
 
         public string Password { get; private set; }
 
-        /// <summary>Reads the generic credential stored under Target; false when there is none.</summary>
-        public bool Load()
+        /// <summary>Reads the generic credential stored under the target; none leaves both null.</summary>
+        public void Load()
         {
             if (!OperatingSystem.IsWindowsVersionAtLeast(5, 1, 2600))
                 throw new PlatformNotSupportedException("The Windows credential manager exists only on Windows.");
-            var credential = CredentialManager.ReadCredential(Target);
-            if (credential == null)
-                return false;
-            UserName = credential.UserName;
-            Password = credential.Password;
-            return true;
+            var credential = CredentialManager.ReadCredential(_target);
+            UserName = credential?.UserName;
+            Password = credential?.Password;
         }
     }
 }

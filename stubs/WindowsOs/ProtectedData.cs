@@ -49,7 +49,10 @@ namespace System.Security.Cryptography
                 Directory.CreateDirectory(Path.GetDirectoryName(keyFile));
                 try
                 {
-                    using var stream = new FileStream(keyFile, FileMode.CreateNew, FileAccess.Write);
+                    // readable by this user alone, as DPAPI's master keys are (this file is built only off Windows)
+#pragma warning disable CA1416
+                    using var stream = new FileStream(keyFile, new FileStreamOptions { Mode = FileMode.CreateNew, Access = FileAccess.Write, UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite });
+#pragma warning restore CA1416
                     stream.Write(RandomNumberGenerator.GetBytes(32));
                 }
                 catch (IOException) when (File.Exists(keyFile))

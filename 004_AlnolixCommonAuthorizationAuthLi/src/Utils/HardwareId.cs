@@ -111,7 +111,6 @@ namespace Alnolix.Common.Authorization.AuthLib.Utils
         {
             return new DeviceIdBuilder()
                 .AddMachineName()
-                .AddMacAddress(excludeWireless: true, excludeDockerBridge: true)
                 .AddWindowsUsername();
         }
 

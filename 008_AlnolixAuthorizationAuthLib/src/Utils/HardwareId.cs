@@ -94,7 +94,6 @@ namespace Alnolix.Authorization.AuthLib.Utils
         {
             return new DeviceIdBuilder()
                 .AddMachineName()
-                .AddMacAddress(excludeWireless: true, excludeDockerBridge: true)
                 .AddWindowsUsername();
         }
 

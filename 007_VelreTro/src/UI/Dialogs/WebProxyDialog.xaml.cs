@@ -66,7 +66,8 @@ namespace VelreTro.UI.Dialogs
 			private int _authenticationMode = 0;
 			/// <summary>
 			/// Index into the combo box items, cast to and from WebProxyAuthenticationModes; the
-			/// item order must match the enum values.
+			/// item order must match the enum values, and the first item stands for Default
+			/// without a custom proxy.
 			/// </summary>
 			public int AuthenticationMode
 			{
@@ -151,7 +152,7 @@ namespace VelreTro.UI.Dialogs
 				UseCustom = LauncherSettings.Current.UseCustomProxy,
 				Host = LauncherSettings.Current.ProxyHost,
 				Port = LauncherSettings.Current.ProxyPort.ToString(),
-				AuthenticationMode = (int)LauncherSettings.Current.ProxyAuthenticationMode,
+				AuthenticationMode = Math.Max(0, (int)LauncherSettings.Current.ProxyAuthenticationMode),
 				Username = LauncherSettings.Current.ProxyUsername,
 				Password = LauncherSettings.Current.ProxyPassword,
 			};
@@ -190,7 +191,7 @@ namespace VelreTro.UI.Dialogs
 				// Runs even when the custom proxy is off; a blank or non-numeric port then throws
 				// and is reported by the catch below, so nothing past this line is saved.
 				LauncherSettings.Current.ProxyPort = int.Parse(_model.Port);
-				LauncherSettings.Current.ProxyAuthenticationMode = (WebProxyAuthenticationModes)_model.AuthenticationMode;
+				LauncherSettings.Current.ProxyAuthenticationMode = _model.AuthenticationMode == 0 && !_model.UseCustom ? WebProxyAuthenticationModes.Default : (WebProxyAuthenticationModes)_model.AuthenticationMode;
 				LauncherSettings.Current.ProxyUsername = _model.Username;
 				LauncherSettings.Current.ProxyPassword = _model.Password;
 
