@@ -49,9 +49,7 @@ static class Program
 
         // The sign-in stand-in leaves what an interactive B2C sign-in would leave in MSAL's token cache.
         var tokenCache = new LocalFileStorage(new Guid("6605C8DC-5253-4015-9449-A242C716D6F4"));
-        CachedSignIn.Put(bytes => tokenCache.SaveBytes(bytes), "YOUR_STAGING_CLIENT_ID",
-            "https://ExampleTenantStaging.b2clogin.com/tfp/ExampleTenantStaging.onmicrosoft.com/B2C_1_JustSignIn",
-            "https://ExampleTenantStaging.onmicrosoft.com/backend/user.access", "ann@example.com", "Ann Example");
+        CachedSignIn.Put(bytes => tokenCache.SaveBytes(bytes), typeof(UserAuthentication).Assembly, "ann@example.com", "Ann Example");
 
         await UserAuthentication.UpdateSignInStatus();
         Console.WriteLine($"sign-in: {UserAuthentication.Status} ({UserAuthentication.UserInfo.FullName}, {UserAuthentication.UserInfo.Email})");

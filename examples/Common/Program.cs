@@ -23,11 +23,8 @@ await UserAuthentication.UpdateSignInStatus();
 if (UserAuthentication.Status == AuthenticationStatuses.NotSignedIn)
 {
     // VelreTro would show the B2C sign-in window here; the sign-in stand-in fills the token cache instead
-    var (tenant, clientId, policy) = options.UseStagingServices
-        ? ("RapidPlanStaging", "YOUR_STAGING_CLIENT_ID", "B2C_1_JustSignIn") : ("rapidplan", "YOUR_CLIENT_ID", "B2C_1_JustSignInV2");
-    CachedSignIn.Put(bytes => new LocalFileStorage(new Guid("6605C8DC-5253-4015-9449-A242C716D6F4")).SaveBytes(bytes), clientId,
-        $"https://{tenant}.b2clogin.com/tfp/{tenant}.onmicrosoft.com/{policy}",
-        $"https://{tenant}.onmicrosoft.com/backend/user.access", "user@example.com", "Example User");
+    CachedSignIn.Put(bytes => new LocalFileStorage(new Guid("6605C8DC-5253-4015-9449-A242C716D6F4")).SaveBytes(bytes),
+        typeof(UserAuthentication).Assembly, "user@example.com", "Example User");
     await UserAuthentication.UpdateSignInStatus();
 }
 Console.WriteLine($"sign-in status: {UserAuthentication.Status} ({UserAuthentication.UserInfo.Email})");

@@ -1,11 +1,13 @@
 // Stand-in for a sign-in through the Azure AD B2C service, which is not rebuilt. It makes what MSAL
 // keeps after a real sign-in: its token cache (MSAL v3 JSON) holding one account with an id token,
 // an access token, a refresh token and the app's metadata, for the client, authority and scope the
-// auth library uses. The tokens carry the given email and name and are not signed (the library never
+// auth library uses (read from its AzureB2C class as initialised, staging or not). The tokens carry the given email and name and are not signed (the library never
 // checks their signature). The caller stores the bytes where the library reads its token cache (the
 // library's own LocalFileStorage of that cache); MSAL's silent sign-in then answers from that cache
 // with no network, until the access token expires.
 using System;
+using System.Linq;
+using System.Reflection;
 using System.Text;
 using System.Text.Json.Nodes;
 
@@ -14,12 +16,18 @@ namespace SignIn
     public static class CachedSignIn
     {
         /// <summary>
-        /// Hands the MSAL cache bytes to save and returns the tokens in it. authority is the B2C
-        /// sign-in authority, https://{host}/tfp/{tenant}/{policy}.
+        /// Hands the MSAL cache bytes to save and returns the tokens in it, for the B2C client of the
+        /// given auth library assembly: its ClientId, its sign-in authority
+        /// (https://{host}/tfp/{tenant}/{policy}) and its API scope.
         /// </summary>
-        public static (string IdToken, string AccessToken) Put(Action<byte[]> save, string clientId, string authority,
-            string scope, string email, string name, TimeSpan? lifetime = null)
+        public static (string IdToken, string AccessToken) Put(Action<byte[]> save, Assembly authLib, string email, string name)
         {
+            var b2c = authLib.GetTypes().Single(t => t.Name == "AzureB2C");
+            const BindingFlags flags = BindingFlags.NonPublic | BindingFlags.Static;
+            var clientId = (string)b2c.GetField("ClientId", flags).GetValue(null);
+            var authority = (string)b2c.GetProperty("AuthoritySignIn", flags).GetValue(null);
+            var scope = ((string[])b2c.GetProperty("ApiScopes", flags).GetValue(null))[0];
+
             var uri = new Uri(authority);
             var environment = uri.Host.ToLowerInvariant();
             var realm = uri.Segments[2].TrimEnd('/').ToLowerInvariant();
@@ -28,7 +36,7 @@ namespace SignIn
             var tenantId = Guid.NewGuid().ToString();
             var homeAccountId = $"{objectId}-{policy}.{tenantId}";
             var now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-            var expires = now + (long)(lifetime ?? TimeSpan.FromHours(1)).TotalSeconds;
+            var expires = now + (long)TimeSpan.FromHours(1).TotalSeconds;
 
             var idToken = Jwt(new JsonObject
             {
