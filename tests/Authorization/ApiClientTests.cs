@@ -63,7 +63,7 @@ namespace VelreTro.Tests.Authorization
         public async Task SignedOut_CheckedCallsSendNothing_AndOtherFailuresAreWrapped()
         {
             AuthLibSetup.EnsureInitialized();
-            await UserAuthentication.SignOut();
+            await AuthLibSetup.SignOut();
             using var client = NewClient();
 
             await Assert.ThrowsAsync<NotSignedInException>(() => client.CanUseApplication(Guid.NewGuid()));

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Reflection;
 using System.Threading.Tasks;
 using Alnolix.Authorization.AuthLib;
 using Alnolix.Authorization.AuthLib.Authentication;
@@ -63,11 +64,37 @@ namespace VelreTro.Tests.Authorization
         public static async Task<(string IdToken, string AccessToken)> PutCachedSignIn(string email = "ann@example.com", string name = "Ann Example")
         {
             EnsureInitialized();
-            await UserAuthentication.SignOut();
+            await SignOut();
             var cache = Storage(MsalCacheId);
             return CachedSignIn.Put(bytes => cache.SaveBytes(bytes), "YOUR_STAGING_CLIENT_ID",
                 "https://ExampleTenantStaging.b2clogin.com/tfp/ExampleTenantStaging.onmicrosoft.com/B2C_1_JustSignIn",
                 "https://ExampleTenantStaging.onmicrosoft.com/backend/user.access", email, name);
+        }
+
+        /// <summary>UserAuthentication.SignOut, waiting as <see cref="SignedOut"/> does.</summary>
+        public static Task SignOut() => SignedOut(typeof(UserAuthentication), () => UserAuthentication.SignOut());
+
+        /// <summary>
+        /// Signs out, then waits until the watcher of the offline tokens file (userAuthentication's
+        /// storage) has reported their deletion: a late report would sign out the next sign-in. The
+        /// library's handler was added first, so it has run when this one has.
+        /// </summary>
+        public static async Task SignedOut(Type userAuthentication, Func<Task> signOut)
+        {
+            var tokens = userAuthentication.GetField("_localStorage", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            var deleted = tokens.GetType().GetEvent("Deleted");
+            var seen = !(bool)tokens.GetType().GetMethod("Exists").Invoke(tokens, null);
+            FileSystemEventHandler onDeleted = (s, e) => seen = true;
+            deleted.AddEventHandler(tokens, onDeleted);
+            try
+            {
+                await signOut();
+                await Until(() => seen);
+            }
+            finally
+            {
+                deleted.RemoveEventHandler(tokens, onDeleted);
+            }
         }
 
         /// <summary>Waits up to 10 s for something a file watcher does.</summary>

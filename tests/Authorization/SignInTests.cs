@@ -11,7 +11,7 @@ namespace VelreTro.Tests.Authorization
         public async Task NoCachedAccount_EndsNotSignedIn_WithoutNetwork()
         {
             AuthLibSetup.EnsureInitialized();
-            await UserAuthentication.SignOut();
+            await AuthLibSetup.SignOut();
             using var log = new LogCapture();
 
             await UserAuthentication.UpdateSignInStatus();
@@ -39,7 +39,7 @@ namespace VelreTro.Tests.Authorization
                 var offlineTokens = AuthLibSetup.Storage(AuthLibSetup.OfflineTokensId);
                 Assert.True(offlineTokens.Exists());
 
-                await UserAuthentication.SignOut();
+                await AuthLibSetup.SignOut();
 
                 Assert.Equal(AuthenticationStatuses.NotSignedIn, UserAuthentication.Status);
                 Assert.Null(UserAuthentication.UserInfo.Email);

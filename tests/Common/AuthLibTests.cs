@@ -39,7 +39,7 @@ namespace VelreTro.Tests.Common
         public async Task SignInStatus_FollowsTheTokenCache_AndFallsBackToTheOfflineTokens()
         {
             CommonSetup.EnsureInitialized();
-            await UserAuthentication.SignOut();
+            await CommonSetup.SignOut();
             await UserAuthentication.UpdateSignInStatus();
             Assert.Equal(AuthenticationStatuses.NotSignedIn, UserAuthentication.Status);
             Assert.Null(UserAuthentication.UserInfo.Email);
@@ -111,7 +111,7 @@ namespace VelreTro.Tests.Common
             Assert.NotNull(ex.HttpException);
             Assert.True(offline.LastCallFailed);
 
-            await UserAuthentication.SignOut();
+            await CommonSetup.SignOut();
             using var client = new AuthApiClient("VelreTro 1.0.0", true, CommonSetup.Options.StagingApiAddress);
             await Assert.ThrowsAsync<NotSignedInException>(() => client.GetUserApplications());
             Assert.False(client.LastCallFailed);

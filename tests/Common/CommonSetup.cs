@@ -7,6 +7,7 @@ using Alnolix.Common.Authorization.AuthLib.Data;
 using Alnolix.Common.Authorization.AuthLib.Utils;
 using Servers;
 using SignIn;
+using VelreTro.Tests.Authorization;
 
 namespace VelreTro.Tests.Common
 {
@@ -47,5 +48,8 @@ namespace VelreTro.Tests.Common
                 "https://RapidPlanStaging.onmicrosoft.com/backend/user.access", email, "Test User");
             await UserAuthentication.UpdateSignInStatus();
         }
+
+        /// <summary>UserAuthentication.SignOut, waiting as AuthLibSetup.SignedOut does.</summary>
+        public static Task SignOut() => AuthLibSetup.SignedOut(typeof(UserAuthentication), () => UserAuthentication.SignOut());
     }
 }
