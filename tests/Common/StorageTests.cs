@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
@@ -18,7 +19,7 @@ namespace VelreTro.Tests.Common
         private static readonly LocalFileStorage OfflineCacheFile = new(Guid.Parse("C2A7628E-E6A1-4887-9C02-B43B1C54E87E"));
 
         [Fact]
-        public void LocalFileStorage_KeepsBytesEncrypted_ForThisUserOnly()
+        public void LocalFileStorage_KeepsBytesEncryptedUnderItsOwnId_AndTheJsonStorageDeletes()
         {
             CommonSetup.EnsureInitialized();
             var id = Guid.NewGuid();
@@ -28,19 +29,21 @@ namespace VelreTro.Tests.Common
             Assert.Equal("secret value", Encoding.UTF8.GetString(new LocalFileStorage(id).LoadBytes()));
             Assert.DoesNotContain(Directory.GetFiles(CommonSetup.DataDir), f => File.ReadAllText(f).Contains("secret value"));
 
-            // another user: the protection keys off the user's local application data
-            var dataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory("other-user-").FullName);
-            try
-            {
-                Assert.ThrowsAny<CryptographicException>(() => new LocalFileStorage(id).LoadBytes());
-                Assert.Null(new LocalFileStorage(id).LoadBytes(throwErrors: false));
-            }
-            finally
-            {
-                Environment.SetEnvironmentVariable("XDG_DATA_HOME", dataHome);
-            }
+            // the file under another storage id's name: that id's entropy does not open it
+            var other = new LocalFileStorage(Guid.NewGuid());
+            File.Copy(FilePath(new LocalFileStorage(id)), FilePath(other));
+            Assert.ThrowsAny<CryptographicException>(() => other.LoadBytes());
+            Assert.Null(other.LoadBytes(throwErrors: false));
+
+            var json = new LocalFileJsonStorage<Dictionary<string, Version>>(Guid.NewGuid());
+            json.Save(new() { ["app"] = new Version(1, 2, 3) });
+            Assert.Equal(new Version(1, 2, 3), json.Load()["app"]);
+            Assert.True(json.Delete());
+            Assert.Null(json.Load(checkExists: true));
         }
+
+        private static string FilePath(LocalFileStorage storage) =>
+            Path.Combine(LocalFileStorage.DataDir, storage.GetNamesInfo().Split(',')[0].Substring("f:".Length));
 
         [Fact]
         public void HardwareId_FixedIdStandsInForTheDefaultUntilDeleted()
