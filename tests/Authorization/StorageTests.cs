@@ -4,7 +4,6 @@ using System.IO;
 using System.Security.Cryptography;
 using System.Text;
 using Alnolix.Authorization.AuthLib.Utils;
-using DeviceId.Encoders;
 using Xunit;
 
 namespace VelreTro.Tests.Authorization
@@ -73,16 +72,19 @@ namespace VelreTro.Tests.Authorization
             {
                 var fixedId = HardwareId.Current;
                 Assert.NotEqual(defaultId, fixedId);
-                Assert.Equal(fixedId, HardwareId.FixedId);
-                // A new process reads the same id through its own storage object.
-                var bytes = AuthLibSetup.Storage(AuthLibSetup.FixedHardwareIdId).LoadBytes();
-                Assert.Equal(fixedId, new Base64UrlByteArrayEncoder().Encode(bytes));
+
+                // Deleted, it gives way to the default; its bytes stored again (as a later run finds them) give it back.
+                var stored = AuthLibSetup.Storage(AuthLibSetup.FixedHardwareIdId);
+                var bytes = stored.LoadBytes();
+                HardwareId.DeleteFixedId();
+                Assert.Equal(defaultId, HardwareId.Current);
+                stored.SaveBytes(bytes);
+                Assert.Equal(fixedId, HardwareId.Current);
             }
             finally
             {
                 HardwareId.DeleteFixedId();
             }
-            Assert.Equal(defaultId, HardwareId.Current);
         }
     }
 }
