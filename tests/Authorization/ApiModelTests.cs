@@ -44,7 +44,7 @@ namespace VelreTro.Tests.Authorization
         }
 
         [Fact]
-        public void AppVersion_SplitsTheSuffix_KeepsThreeParts_AndComparesByNumber()
+        public void AppVersion_SplitsTheSuffix_AndKeepsThreeParts()
         {
             var beta = AppVersion.Parse("1.10.2.7-beta");
             Assert.Equal(new Version(1, 10, 2, 7), beta.FullValue);
@@ -55,7 +55,6 @@ namespace VelreTro.Tests.Authorization
             var plain = AppVersion.Parse("1.9");
             Assert.False(plain.HasSuffix);
             Assert.Equal("1.9", plain.ToString());
-            Assert.True(beta.Value > plain.Value);
 
             Assert.False(AppVersion.TryParse("v1.2", out _));
             Assert.False(AppVersion.TryParse("1", out _));

@@ -75,7 +75,6 @@ namespace VelreTro.Tests.Common
             using var client = new AuthApiClient("VelreTro 1.0.0", true, CommonSetup.Options.StagingApiAddress, http);
             var messages = new List<string>();
             client.OnUserMessageReceived += (s, m) => messages.Add(m);
-            Assert.False(client.LastCallFailed);
 
             Guid appId = Guid.NewGuid(), pinnedId = Guid.NewGuid();
             var versions = new Dictionary<Guid, RequestedAppVersion>

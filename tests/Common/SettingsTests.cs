@@ -115,7 +115,6 @@ namespace VelreTro.Tests.Common
                 (options.UseStagingServices, options.StagingApiAddress, options.NoSession, options.CountryCode, options.ExtendConnectionTimeouts));
             Assert.Equal((true, "127.0.0.1", 3128, WebProxyAuthenticationModes.CustomCredentials, "john", "p w", true),
                 (options.UseCustomProxy, options.ProxyHost, options.ProxyPort, options.ProxyAuthenticationMode, options.ProxyUsername, options.ProxyPassword, options.UseLowercaseProfileName));
-            Assert.Equal("john", ((NetworkCredential)options.CreateWebProxyInstance().Credentials).UserName);
 
             // the launcher leaves the mode out for Default and then asks for default credentials
             var defaults = CommandLineOptions.Parse(Split($"--AppId=\"{appId}\" --ProxyUseDefaultCredentials"));

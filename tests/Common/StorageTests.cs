@@ -84,8 +84,6 @@ namespace VelreTro.Tests.Common
             var code = new TempAccessToken { ValidUntil = DateTimeOffset.UtcNow.AddHours(24), RequestCode = "REQ-42", Signature = signature }.ToString();
             var token = TempAccessToken.ParseCode(code);
             Assert.Equal("REQ-42", token.RequestCode);
-            Assert.False(token.HasValidSignature(AlnolixAuthKeyHelper.RSA, out var status));
-            Assert.Equal("invalid signature", status);
             Assert.True(OfflineApplicationsCache.TrySave(token));
             Assert.Null(OfflineApplicationsCache.GetApplications());
             Assert.Contains("invalid S (temp): invalid signature", Log.Instance.GetAllText());

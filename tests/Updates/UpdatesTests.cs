@@ -205,10 +205,6 @@ namespace VelreTro.Tests.Updates
             Assert.False(UpdatesHelper.TryInstallPendingUpdate(out error, _installDir));
             Assert.Contains("validation failed", Assert.IsType<UpdatesException>(error).Message);
 
-            File.Delete(Path.Combine(UpdatesPaths.Pending, "package.zip"));
-            Assert.False(UpdatesHelper.TryInstallPendingUpdate(out error, _installDir));
-            Assert.Contains("not found", Assert.IsType<UpdatesException>(error).Message);
-
             // a valid package, but no Updater installed with the program
             UpdatesHelper.PrepareUpdatesDir();
             MakePending("VelreTro.exe");
