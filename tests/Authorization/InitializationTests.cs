@@ -18,10 +18,12 @@ namespace VelreTro.Tests.Authorization
             Assert.NotNull(AlnolixAuthKeyHelper.RSA);
 
             var other = Directory.CreateTempSubdirectory("authlib-other-").FullName;
-            await AuthLibInitializer.Initialize(new TestAuthOptions { DataDir = other });
-
+            using (var log = new LogCapture())
+            {
+                await AuthLibInitializer.Initialize(new TestAuthOptions { DataDir = other });
+                Assert.Contains("auth lib init: already initialized", log.Text);
+            }
             Assert.Equal(AuthLibSetup.DataDir, LocalFileStorage.DataDir);
-            Assert.Contains("auth lib init: already initialized", Log.Instance.GetAllText());
         }
     }
 

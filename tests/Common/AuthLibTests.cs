@@ -26,10 +26,11 @@ namespace VelreTro.Tests.Common
             Assert.NotNull(AlnolixAuthKeyHelper.RSA);
             Assert.False(EnvironmentUtils.UseLowercaseUsername);
 
+            var logged = Log.Instance.GetAllText().Length;
             await AuthLibInitializer.Initialize(new CommandLineOptions { DataDir = "elsewhere", UseLowercaseProfileName = true });
+            Assert.Contains("auth lib init: already initialized", Log.Instance.GetAllText().Substring(logged));
             Assert.Equal(CommonSetup.DataDir, LocalFileStorage.DataDir);
             Assert.False(EnvironmentUtils.UseLowercaseUsername);
-            Assert.Contains("auth lib init: already initialized", Log.Instance.GetAllText());
         }
     }
 
