@@ -49,14 +49,18 @@ namespace VelreTro.Tests.Authorization
             var file = Path.Combine(Directory.CreateTempSubdirectory("debug-").FullName, "debug.json");
             var current = FileSynchronizedSettings<AuthLibDebugSettings>.Current;
             File.WriteAllText(file, "{\"LogB2CTraces\":true}");
+            try
+            {
+                await FileSynchronizedSettings<AuthLibDebugSettings>.StartFileSync(file);
+                Assert.True(current.LogB2CTraces);
 
-            await FileSynchronizedSettings<AuthLibDebugSettings>.StartFileSync(file);
-            Assert.True(current.LogB2CTraces);
-
-            File.WriteAllText(file, "{\"LogB2CTraces\":false,\"ForceTimeOffline\":true}");
-            Assert.True(await AuthLibSetup.Until(() => current.ForceTimeOffline && !current.LogB2CTraces));
-
-            File.Delete(file);
+                File.WriteAllText(file, "{\"LogB2CTraces\":false,\"ForceTimeOffline\":true}");
+                Assert.True(await AuthLibSetup.Until(() => current.ForceTimeOffline && !current.LogB2CTraces));
+            }
+            finally
+            {
+                File.Delete(file);
+            }
             Assert.True(await AuthLibSetup.Until(() => !current.ForceTimeOffline));
         }
 

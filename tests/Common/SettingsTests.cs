@@ -9,6 +9,7 @@ using Alnolix.Common.Authorization.AuthLib.Data;
 using Alnolix.Common.Authorization.AuthLib.Debugging;
 using Alnolix.Common.Authorization.AuthLib.Exceptions;
 using Alnolix.Common.Logger.Exceptions;
+using VelreTro.Tests.Authorization;
 using Xunit;
 
 namespace VelreTro.Tests.Common
@@ -59,7 +60,7 @@ namespace VelreTro.Tests.Common
             File.WriteAllText(CommonSetup.DebugSettingsFile, "{ \"ForceApiOffline\": true }");
             try
             {
-                await WaitFor(() => settings.ForceApiOffline);
+                Assert.True(await AuthLibSetup.Until(() => settings.ForceApiOffline));
                 using var client = new AuthApiClient("VelreTro 1.0.0", true, CommonSetup.Options.StagingApiAddress);
                 var ex = await Assert.ThrowsAsync<FailedApiCallException>(() => client.GetUserApplications());
                 Assert.IsType<ForceOfflineException>(ex.HttpException);
@@ -68,8 +69,9 @@ namespace VelreTro.Tests.Common
             finally
             {
                 File.Delete(CommonSetup.DebugSettingsFile);
-                await WaitFor(() => !settings.ForceApiOffline);
+                await AuthLibSetup.Until(() => !settings.ForceApiOffline);
             }
+            Assert.False(settings.ForceApiOffline);
         }
 
         [Fact]
@@ -81,13 +83,6 @@ namespace VelreTro.Tests.Common
 
             settings.ForceFullOffline = true;
             Assert.Equal("ForceFullOffline", Assert.Throws<ForceOfflineException>(() => settings.ThrowIfForceOffline("ForceTimeOffline")).Message);
-        }
-
-        private static async Task WaitFor(Func<bool> condition)
-        {
-            for (var i = 0; i < 100 && !condition(); i++)
-                await Task.Delay(100);
-            Assert.True(condition());
         }
     }
 
