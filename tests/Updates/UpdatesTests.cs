@@ -106,7 +106,6 @@ namespace VelreTro.Tests.Updates
             Assert.Contains("Normal", bad.Message);
 
             // cancelled by the user
-            Publish("Beta", "2.0.0.0", "VelreTro.exe");
             await Assert.ThrowsAnyAsync<OperationCanceledException>(() => UpdatesHelper.DownloadCurrentManifest(_updatesUrl, UpdateChannels.Beta, new CancellationToken(true), _http));
 
             // the server refuses the connection
