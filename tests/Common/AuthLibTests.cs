@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Net.Http;
-using System.Net.Sockets;
 using System.Threading.Tasks;
 using Alnolix.Common.Authorization.AuthLib;
 using Alnolix.Common.Authorization.AuthLib.Authentication;
@@ -11,6 +10,7 @@ using Alnolix.Common.Authorization.AuthLib.Exceptions;
 using Alnolix.Common.Authorization.AuthLib.Utils;
 using Alnolix.Common.Authorization.UserApplicationsApiModel;
 using Alnolix.Common.Logger;
+using Servers;
 using Xunit;
 
 namespace VelreTro.Tests.Common
@@ -102,11 +102,10 @@ namespace VelreTro.Tests.Common
         public async Task NoServer_IsAConnectionException_AndSignedOut_ThrowsBeforeAnyCall()
         {
             await CommonSetup.SignIn();
-            var probe = new TcpListener(System.Net.IPAddress.Loopback, 0);
-            probe.Start();
-            var closedAddress = $"http://{probe.LocalEndpoint}/UserApplications/";
-            probe.Stop();
-            using var offline = new AuthApiClient("VelreTro 1.0.0", true, closedAddress);
+            Uri closed;
+            using (var stopped = StubServers.Start())
+                closed = stopped.ApiAddress;
+            using var offline = new AuthApiClient("VelreTro 1.0.0", true, closed.ToString());
             var ex = await Assert.ThrowsAsync<FailedApiCallException>(() => offline.GetUserApplications());
             Assert.NotNull(ex.HttpException);
             Assert.True(offline.LastCallFailed);

@@ -43,7 +43,7 @@ namespace VelreTro.Tests.Common
         public static async Task SignIn(string email = "user@example.com")
         {
             EnsureInitialized();
-            CachedSignIn.Put(bytes => new LocalFileStorage(new Guid("6605C8DC-5253-4015-9449-A242C716D6F4")).SaveBytes(bytes),
+            CachedSignIn.Put(bytes => new LocalFileStorage(new Guid(AuthLibSetup.MsalCacheId)).SaveBytes(bytes),
                 "YOUR_STAGING_CLIENT_ID", "https://RapidPlanStaging.b2clogin.com/tfp/RapidPlanStaging.onmicrosoft.com/B2C_1_JustSignIn",
                 "https://RapidPlanStaging.onmicrosoft.com/backend/user.access", email, "Test User");
             await UserAuthentication.UpdateSignInStatus();

@@ -10,13 +10,14 @@ using Alnolix.Common.Authorization.UserApplicationsApiModel;
 using Alnolix.Common.Authorization.UserApplicationsApiModel.App;
 using Alnolix.Common.Authorization.UserApplicationsApiModel.TempAccess;
 using Alnolix.Common.Logger;
+using VelreTro.Tests.Authorization;
 using Xunit;
 
 namespace VelreTro.Tests.Common
 {
     public class CommonStorageTests
     {
-        private static readonly LocalFileStorage OfflineCacheFile = new(Guid.Parse("C2A7628E-E6A1-4887-9C02-B43B1C54E87E"));
+        private static readonly LocalFileStorage OfflineCacheFile = new(new Guid(AuthLibSetup.OfflineCacheId));
 
         [Fact]
         public void LocalFileStorage_KeepsBytesEncryptedUnderItsOwnId_AndTheJsonStorageDeletes()
@@ -94,7 +95,7 @@ namespace VelreTro.Tests.Common
         public void TimeChecker_AtStart_PurgesTheOfflineCacheWhenTheStoredTimeIsAhead()
         {
             CommonSetup.EnsureInitialized();
-            var storedTime = new LocalFileJsonStorage<DateTime>(new Guid("1DDB3B1A-44B7-4510-863E-BB1C7F0603DA"));
+            var storedTime = new LocalFileJsonStorage<DateTime>(new Guid(AuthLibSetup.StoredTimeId));
             foreach (var (time, setBack) in new[] { (DateTime.Now.AddMinutes(-5), false), (DateTime.Now.AddDays(1), true) })
             {
                 storedTime.Save(time);
