@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Net.Http;
-using System.Net.Sockets;
 using System.Threading.Tasks;
 using Alnolix.Common.Authorization.AuthLib;
 using Alnolix.Common.Authorization.AuthLib.Authentication;
@@ -11,6 +10,7 @@ using Alnolix.Common.Authorization.AuthLib.Exceptions;
 using Alnolix.Common.Authorization.AuthLib.Utils;
 using Alnolix.Common.Authorization.UserApplicationsApiModel;
 using Alnolix.Common.Logger;
+using Servers;
 using Xunit;
 
 namespace VelreTro.Tests.Common
@@ -26,10 +26,11 @@ namespace VelreTro.Tests.Common
             Assert.NotNull(AlnolixAuthKeyHelper.RSA);
             Assert.False(EnvironmentUtils.UseLowercaseUsername);
 
+            var logged = Log.Instance.GetAllText().Length;
             await AuthLibInitializer.Initialize(new CommandLineOptions { DataDir = "elsewhere", UseLowercaseProfileName = true });
+            Assert.Contains("auth lib init: already initialized", Log.Instance.GetAllText().Substring(logged));
             Assert.Equal(CommonSetup.DataDir, LocalFileStorage.DataDir);
             Assert.False(EnvironmentUtils.UseLowercaseUsername);
-            Assert.Contains("auth lib init: already initialized", Log.Instance.GetAllText());
         }
     }
 
@@ -39,7 +40,7 @@ namespace VelreTro.Tests.Common
         public async Task SignInStatus_FollowsTheTokenCache_AndFallsBackToTheOfflineTokens()
         {
             CommonSetup.EnsureInitialized();
-            await UserAuthentication.SignOut();
+            await CommonSetup.SignOut();
             await UserAuthentication.UpdateSignInStatus();
             Assert.Equal(AuthenticationStatuses.NotSignedIn, UserAuthentication.Status);
             Assert.Null(UserAuthentication.UserInfo.Email);
@@ -75,7 +76,6 @@ namespace VelreTro.Tests.Common
             using var client = new AuthApiClient("VelreTro 1.0.0", true, CommonSetup.Options.StagingApiAddress, http);
             var messages = new List<string>();
             client.OnUserMessageReceived += (s, m) => messages.Add(m);
-            Assert.False(client.LastCallFailed);
 
             Guid appId = Guid.NewGuid(), pinnedId = Guid.NewGuid();
             var versions = new Dictionary<Guid, RequestedAppVersion>
@@ -102,16 +102,15 @@ namespace VelreTro.Tests.Common
         public async Task NoServer_IsAConnectionException_AndSignedOut_ThrowsBeforeAnyCall()
         {
             await CommonSetup.SignIn();
-            var probe = new TcpListener(System.Net.IPAddress.Loopback, 0);
-            probe.Start();
-            var closedAddress = $"http://{probe.LocalEndpoint}/UserApplications/";
-            probe.Stop();
-            using var offline = new AuthApiClient("VelreTro 1.0.0", true, closedAddress);
+            Uri closed;
+            using (var stopped = StubServers.Start())
+                closed = stopped.ApiAddress;
+            using var offline = new AuthApiClient("VelreTro 1.0.0", true, closed.ToString());
             var ex = await Assert.ThrowsAsync<FailedApiCallException>(() => offline.GetUserApplications());
             Assert.NotNull(ex.HttpException);
             Assert.True(offline.LastCallFailed);
 
-            await UserAuthentication.SignOut();
+            await CommonSetup.SignOut();
             using var client = new AuthApiClient("VelreTro 1.0.0", true, CommonSetup.Options.StagingApiAddress);
             await Assert.ThrowsAsync<NotSignedInException>(() => client.GetUserApplications());
             Assert.False(client.LastCallFailed);

@@ -7,6 +7,7 @@ using Alnolix.Common.Authorization.AuthLib.Data;
 using Alnolix.Common.Authorization.AuthLib.Utils;
 using Servers;
 using SignIn;
+using VelreTro.Tests.Authorization;
 
 namespace VelreTro.Tests.Common
 {
@@ -42,10 +43,13 @@ namespace VelreTro.Tests.Common
         public static async Task SignIn(string email = "user@example.com")
         {
             EnsureInitialized();
-            CachedSignIn.Put(bytes => new LocalFileStorage(new Guid("6605C8DC-5253-4015-9449-A242C716D6F4")).SaveBytes(bytes),
+            CachedSignIn.Put(bytes => new LocalFileStorage(new Guid(AuthLibSetup.MsalCacheId)).SaveBytes(bytes),
                 "YOUR_STAGING_CLIENT_ID", "https://RapidPlanStaging.b2clogin.com/tfp/RapidPlanStaging.onmicrosoft.com/B2C_1_JustSignIn",
                 "https://RapidPlanStaging.onmicrosoft.com/backend/user.access", email, "Test User");
             await UserAuthentication.UpdateSignInStatus();
         }
+
+        /// <summary>UserAuthentication.SignOut, waiting as AuthLibSetup.SignedOut does.</summary>
+        public static Task SignOut() => AuthLibSetup.SignedOut(typeof(UserAuthentication), () => UserAuthentication.SignOut());
     }
 }

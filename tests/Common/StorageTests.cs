@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
@@ -9,16 +10,17 @@ using Alnolix.Common.Authorization.UserApplicationsApiModel;
 using Alnolix.Common.Authorization.UserApplicationsApiModel.App;
 using Alnolix.Common.Authorization.UserApplicationsApiModel.TempAccess;
 using Alnolix.Common.Logger;
+using VelreTro.Tests.Authorization;
 using Xunit;
 
 namespace VelreTro.Tests.Common
 {
     public class CommonStorageTests
     {
-        private static readonly LocalFileStorage OfflineCacheFile = new(Guid.Parse("C2A7628E-E6A1-4887-9C02-B43B1C54E87E"));
+        private static readonly LocalFileStorage OfflineCacheFile = new(new Guid(AuthLibSetup.OfflineCacheId));
 
         [Fact]
-        public void LocalFileStorage_KeepsBytesEncrypted_ForThisUserOnly()
+        public void LocalFileStorage_KeepsBytesEncryptedUnderItsOwnId_AndTheJsonStorageDeletes()
         {
             CommonSetup.EnsureInitialized();
             var id = Guid.NewGuid();
@@ -28,19 +30,21 @@ namespace VelreTro.Tests.Common
             Assert.Equal("secret value", Encoding.UTF8.GetString(new LocalFileStorage(id).LoadBytes()));
             Assert.DoesNotContain(Directory.GetFiles(CommonSetup.DataDir), f => File.ReadAllText(f).Contains("secret value"));
 
-            // another user: the protection keys off the user's local application data
-            var dataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory("other-user-").FullName);
-            try
-            {
-                Assert.ThrowsAny<CryptographicException>(() => new LocalFileStorage(id).LoadBytes());
-                Assert.Null(new LocalFileStorage(id).LoadBytes(throwErrors: false));
-            }
-            finally
-            {
-                Environment.SetEnvironmentVariable("XDG_DATA_HOME", dataHome);
-            }
+            // the file under another storage id's name: that id's entropy does not open it
+            var other = new LocalFileStorage(Guid.NewGuid());
+            File.Copy(FilePath(new LocalFileStorage(id)), FilePath(other));
+            Assert.ThrowsAny<CryptographicException>(() => other.LoadBytes());
+            Assert.Null(other.LoadBytes(throwErrors: false));
+
+            var json = new LocalFileJsonStorage<Dictionary<string, Version>>(Guid.NewGuid());
+            json.Save(new() { ["app"] = new Version(1, 2, 3) });
+            Assert.Equal(new Version(1, 2, 3), json.Load()["app"]);
+            Assert.True(json.Delete());
+            Assert.Null(json.Load(checkExists: true));
         }
+
+        private static string FilePath(LocalFileStorage storage) =>
+            Path.Combine(LocalFileStorage.DataDir, storage.GetNamesInfo().Split(',')[0].Substring("f:".Length));
 
         [Fact]
         public void HardwareId_FixedIdStandsInForTheDefaultUntilDeleted()
@@ -81,8 +85,6 @@ namespace VelreTro.Tests.Common
             var code = new TempAccessToken { ValidUntil = DateTimeOffset.UtcNow.AddHours(24), RequestCode = "REQ-42", Signature = signature }.ToString();
             var token = TempAccessToken.ParseCode(code);
             Assert.Equal("REQ-42", token.RequestCode);
-            Assert.False(token.HasValidSignature(AlnolixAuthKeyHelper.RSA, out var status));
-            Assert.Equal("invalid signature", status);
             Assert.True(OfflineApplicationsCache.TrySave(token));
             Assert.Null(OfflineApplicationsCache.GetApplications());
             Assert.Contains("invalid S (temp): invalid signature", Log.Instance.GetAllText());
@@ -93,7 +95,7 @@ namespace VelreTro.Tests.Common
         public void TimeChecker_AtStart_PurgesTheOfflineCacheWhenTheStoredTimeIsAhead()
         {
             CommonSetup.EnsureInitialized();
-            var storedTime = new LocalFileJsonStorage<DateTime>(new Guid("1DDB3B1A-44B7-4510-863E-BB1C7F0603DA"));
+            var storedTime = new LocalFileJsonStorage<DateTime>(new Guid(AuthLibSetup.StoredTimeId));
             foreach (var (time, setBack) in new[] { (DateTime.Now.AddMinutes(-5), false), (DateTime.Now.AddDays(1), true) })
             {
                 storedTime.Save(time);

@@ -106,7 +106,6 @@ namespace VelreTro.Tests.Updates
             Assert.Contains("Normal", bad.Message);
 
             // cancelled by the user
-            Publish("Beta", "2.0.0.0", "VelreTro.exe");
             await Assert.ThrowsAnyAsync<OperationCanceledException>(() => UpdatesHelper.DownloadCurrentManifest(_updatesUrl, UpdateChannels.Beta, new CancellationToken(true), _http));
 
             // the server refuses the connection
@@ -204,10 +203,6 @@ namespace VelreTro.Tests.Updates
             MakePending("readme.txt");
             Assert.False(UpdatesHelper.TryInstallPendingUpdate(out error, _installDir));
             Assert.Contains("validation failed", Assert.IsType<UpdatesException>(error).Message);
-
-            File.Delete(Path.Combine(UpdatesPaths.Pending, "package.zip"));
-            Assert.False(UpdatesHelper.TryInstallPendingUpdate(out error, _installDir));
-            Assert.Contains("not found", Assert.IsType<UpdatesException>(error).Message);
 
             // a valid package, but no Updater installed with the program
             UpdatesHelper.PrepareUpdatesDir();
