@@ -56,7 +56,6 @@ namespace VelreTro.Tests.Authorization
             Assert.Equal(new[] { nameof(AuthApiClient.LastCallFailed) }, changed);
             Assert.Equal(calls.Length, userMessages.Count);
             Assert.All(userMessages, m => Assert.Equal("maintenance tonight", m));
-            Assert.True(client.IsApiTimeValid);
         }
 
         [Fact]

@@ -66,9 +66,7 @@ namespace VelreTro.Tests.Authorization
             EnsureInitialized();
             await SignOut();
             var cache = Storage(MsalCacheId);
-            return CachedSignIn.Put(bytes => cache.SaveBytes(bytes), "YOUR_STAGING_CLIENT_ID",
-                "https://ExampleTenantStaging.b2clogin.com/tfp/ExampleTenantStaging.onmicrosoft.com/B2C_1_JustSignIn",
-                "https://ExampleTenantStaging.onmicrosoft.com/backend/user.access", email, name);
+            return CachedSignIn.Put(bytes => cache.SaveBytes(bytes), typeof(UserAuthentication).Assembly, email, name);
         }
 
         /// <summary>UserAuthentication.SignOut, waiting as <see cref="SignedOut"/> does.</summary>

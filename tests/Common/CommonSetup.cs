@@ -44,8 +44,7 @@ namespace VelreTro.Tests.Common
         {
             EnsureInitialized();
             CachedSignIn.Put(bytes => new LocalFileStorage(new Guid(AuthLibSetup.MsalCacheId)).SaveBytes(bytes),
-                "YOUR_STAGING_CLIENT_ID", "https://RapidPlanStaging.b2clogin.com/tfp/RapidPlanStaging.onmicrosoft.com/B2C_1_JustSignIn",
-                "https://RapidPlanStaging.onmicrosoft.com/backend/user.access", email, "Test User");
+                typeof(UserAuthentication).Assembly, email, "Test User");
             await UserAuthentication.UpdateSignInStatus();
         }
 
