@@ -3,14 +3,14 @@ namespace Alnolix.Common.Logger
     // Message verbosity level
     public enum LogLevels
     {
-        /// <summary>
-        /// Order matters: Log filters with &lt;=, so each later value includes all earlier ones.
-        /// </summary>
         Off = -5,
         Error = -4,
         Warning = -3,
         Info = -2,
         Navigation = -1,
+        /// <summary>
+        /// Order matters: Log filters with &lt;=, so each later value includes all earlier ones.
+        /// </summary>
         Standard,
         Verbose,
         Debug,

@@ -82,6 +82,9 @@ namespace VelreTro
                 ListenToOtherInstances();
 
                 MainWindow = new MainWindow();
+                // Until now a dialog (a settings error) could have been the first window; only
+                // the launcher's own window ends the application when it closes.
+                ShutdownMode = ShutdownMode.OnMainWindowClose;
                 MainWindow.Show();
             }
             catch (Exception ex)
@@ -168,6 +171,7 @@ namespace VelreTro
 
                     Log.Instance.Write($"another launcher started, files: {files.Count}");
                     QueueFilesToOpen(files.ToArray(), workingDirectory);
+                    VelreTro.MainWindow.RestoreFromTrayCmd.Execute("another_launcher", MainWindow);
                 }
                 catch (Exception ex)
                 {

@@ -991,11 +991,11 @@ namespace VelreTro
             // update download items and icon
             foreach (var appVM in apps)
             {
-                _appFilesUpdater.UpdateDownloadItems(appVM);
                 // Creates every local folder up front so later downloads and the execute step can
                 // assume they exist.
                 foreach (var folder in appVM.AllLocalFolders)
                     Directory.CreateDirectory(folder);
+                _appFilesUpdater.UpdateDownloadItems(appVM);
 
                 // add new apps to order
                 if(!LauncherSettings.Current.AppsOrder.Contains(appVM.App.Id))

@@ -7,7 +7,7 @@ namespace Alnolix.Updates.UpdatesLib
     /// <summary>
     /// Describes one update package. It is stored as JSON beside the package zip: in Pending and Backup
     /// as manifest.json, on the updates server as &lt;channel&gt;.json. Versions are written as
-    /// strings, e.g. "1.2.0".
+    /// strings with all four parts, e.g. "1.2.0.0".
     /// </summary>
     public class UpdatePackageManifest
     {
