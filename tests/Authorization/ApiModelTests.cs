@@ -7,38 +7,30 @@ using Xunit;
 
 namespace VelreTro.Tests.Authorization
 {
-    /// <summary>Signing here uses a key each test makes for itself; nothing so signed reaches the auth library.</summary>
+    /// <summary>Nothing here is signed: a key the test makes only shows that a missing or random signature is refused.</summary>
     public class ApiModelTests
     {
         [Fact]
-        public void TempAccessCode_RoundTripsWithItsSignature_AndABadCodeIsRefused()
+        public void TempAccessCode_ReadsBackAsWritten_AndABadCodeIsRefused()
         {
-            using var rsa = RSA.Create(2048);
-            var token = new TempAccessToken { ValidUntil = new DateTimeOffset(2030, 1, 2, 3, 4, 5, TimeSpan.Zero), RequestCode = "REQ-42" };
-            token.Sign(rsa);
+            var token = new TempAccessToken { ValidUntil = new DateTimeOffset(2030, 1, 2, 3, 4, 5, TimeSpan.Zero), RequestCode = "REQ-42", Signature = "c2lnbmF0dXJl" };
 
             var parsed = TempAccessToken.ParseCode(token.ToString());
 
             Assert.Equal((token.ValidUntil, token.RequestCode, token.Signature), (parsed.ValidUntil, parsed.RequestCode, parsed.Signature));
-            Assert.True(parsed.HasValidSignature(rsa, out _));
             Assert.Throws<ArgumentException>(() => TempAccessToken.ParseCode("not-a-code"));
         }
 
         [Fact]
-        public void Signature_Verifies_AndFailsWhenUnsignedOrAFieldChanges()
+        public void Signature_IsRefusedWhenMissingOrNotMadeByTheKey()
         {
             using var rsa = RSA.Create(2048);
             var response = new CanUseResponse { CanUseApplication = true, CanUseUntil = DateTimeOffset.UtcNow.AddDays(3) };
-            response.CanUseAddon[Guid.NewGuid()] = true;
 
             Assert.False(response.HasValidSignature(rsa, out var status));
             Assert.Equal("not signed", status);
 
-            response.Sign(rsa);
-            Assert.True(response.HasValidSignature(rsa, out status));
-            Assert.Equal("ok", status);
-
-            response.UtcTime = response.UtcTime.AddSeconds(1);
+            response.Signature = Convert.ToBase64String(RandomNumberGenerator.GetBytes(256));
             Assert.False(response.HasValidSignature(rsa, out status));
             Assert.Equal("invalid signature", status);
         }

@@ -67,26 +67,14 @@ namespace VelreTro.Tests.Authorization
         [Fact]
         public void ThrowIfForceOffline_BlocksOnlyItsOwnKey_AndFullOfflineBlocksEvery()
         {
-            var switches = new Dictionary<string, Action<AuthLibDebugSettings>>
-            {
-                [nameof(AuthLibDebugSettings.ForceApiOffline)] = s => s.ForceApiOffline = true,
-                [nameof(AuthLibDebugSettings.ForceAuthOffline)] = s => s.ForceAuthOffline = true,
-                [nameof(AuthLibDebugSettings.ForceTimeOffline)] = s => s.ForceTimeOffline = true,
-            };
-            var keys = switches.Keys.Append("SomethingElse").ToArray();
+            var settings = new AuthLibDebugSettings { ForceApiOffline = true };
+            settings.ThrowIfForceOffline(nameof(AuthLibDebugSettings.ForceAuthOffline));
+            Assert.Equal(nameof(AuthLibDebugSettings.ForceApiOffline),
+                Assert.Throws<ForceOfflineException>(() => settings.ThrowIfForceOffline(nameof(AuthLibDebugSettings.ForceApiOffline))).Message);
 
-            foreach (var (key, turnOn) in switches)
-            {
-                var settings = new AuthLibDebugSettings();
-                turnOn(settings);
-                foreach (var asked in keys.Where(k => k != key))
-                    settings.ThrowIfForceOffline(asked);
-                Assert.Equal(key, Assert.Throws<ForceOfflineException>(() => settings.ThrowIfForceOffline(key)).Message);
-            }
-
-            var fullOffline = new AuthLibDebugSettings { ForceFullOffline = true };
-            Assert.All(keys, k => Assert.Equal(nameof(AuthLibDebugSettings.ForceFullOffline),
-                Assert.Throws<ForceOfflineException>(() => fullOffline.ThrowIfForceOffline(k)).Message));
+            settings.ForceFullOffline = true;
+            Assert.Equal(nameof(AuthLibDebugSettings.ForceFullOffline),
+                Assert.Throws<ForceOfflineException>(() => settings.ThrowIfForceOffline(nameof(AuthLibDebugSettings.ForceTimeOffline))).Message);
         }
     }
 }

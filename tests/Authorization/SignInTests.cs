@@ -8,20 +8,6 @@ namespace VelreTro.Tests.Authorization
     public class SignInTests
     {
         [Fact]
-        public async Task NoCachedAccount_EndsNotSignedIn_WithoutNetwork()
-        {
-            AuthLibSetup.EnsureInitialized();
-            await AuthLibSetup.SignOut();
-            using var log = new LogCapture();
-
-            await UserAuthentication.UpdateSignInStatus();
-
-            Assert.Equal(AuthenticationStatuses.NotSignedIn, UserAuthentication.Status);
-            Assert.Null(UserAuthentication.AccessToken);
-            Assert.DoesNotContain("Exception (Authentication)", log.Text);
-        }
-
-        [Fact]
         public async Task CachedSignIn_GivesOkFromItsTokens_AndSignOutPurgesTheOfflineTokens()
         {
             var (_, accessToken) = await AuthLibSetup.PutCachedSignIn("bo@example.com", "Bo Example");

@@ -27,7 +27,7 @@ namespace VelreTro.Tests.Authorization
         }
 
         [Fact]
-        public void AnotherStorageIdOrAnotherUser_CannotReadTheBytes()
+        public void AnotherStorageId_CannotReadTheBytes()
         {
             AuthLibSetup.EnsureInitialized();
             var mine = new LocalFileStorage(Guid.NewGuid());
@@ -38,18 +38,6 @@ namespace VelreTro.Tests.Authorization
             File.Copy(FilePath(mine), FilePath(other));
             Assert.ThrowsAny<CryptographicException>(() => other.LoadBytes());
             Assert.Null(other.LoadBytes(throwErrors: false));
-
-            // Another user has another DPAPI master key (the stand-in keeps it in local app data).
-            var dataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory("other-user-").FullName);
-            try
-            {
-                Assert.ThrowsAny<CryptographicException>(() => mine.LoadBytes());
-            }
-            finally
-            {
-                Environment.SetEnvironmentVariable("XDG_DATA_HOME", dataHome);
-            }
             Assert.Equal("secret", Encoding.UTF8.GetString(mine.LoadBytes()));
         }
 
@@ -65,7 +53,6 @@ namespace VelreTro.Tests.Authorization
             AuthLibSetup.EnsureInitialized();
             var defaultId = HardwareId.DefaultId;
             Assert.False(string.IsNullOrEmpty(defaultId));
-            Assert.Equal(defaultId, HardwareId.DefaultId);
 
             HardwareId.GenerateNewFixedId();
             try

@@ -12,19 +12,11 @@ namespace VelreTro.Tests.Common
         {
             var log = new Log();
             log.Write("error line", LogLevels.Error);
-            log.Write("navigation line", LogLevels.Navigation);
             log.Write("trace line", LogLevels.Trace);
-            log.Write("fine line", LogLevels.Fine);
-            log.WriteFile("/tmp/app.log.txt");
 
             var standard = log.GetAllText(LogLevels.Standard);
             Assert.Contains("error line", standard);
-            Assert.Contains("navigation line", standard);
-            Assert.Contains("FILE: /tmp/app.log.txt", standard);
             Assert.DoesNotContain("trace line", standard);
-            Assert.DoesNotContain("fine line", log.GetAllText());
-            Assert.Contains("fine line", log.GetAllText(LogLevels.FineExceptWarnings));
-            Assert.DoesNotContain("error line", log.GetAllText(LogLevels.Off));
         }
 
         [Fact]

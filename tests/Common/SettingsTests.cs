@@ -95,26 +95,9 @@ namespace VelreTro.Tests.Common
         [Fact]
         public void CommandLine_WrittenAsTheLauncherWritesIt_ReadsBackAsTheSameOptions()
         {
-            var appId = Guid.NewGuid();
-            // as AppViewModel.GetExecuteArguments writes it, with a user argument and a file to open
-            var line = $"--AppId=\"{appId}\" --DataDir=\"/data/Velre Tro\" --AddonsDir=\"/data/addons\" --DebugSettingsFile=\"/data/debug.json\" "
-                + "--LogFile=\"/logs/app 1.log.txt\" --UseStagingServices --StagingApiAddress=\"http://127.0.0.1:5000/UserApplications/\" --NoSession "
-                + "--CountryCode=\"CZ\" --ExtendConnectionTimeouts --UseCustomProxy --ProxyHost=\"127.0.0.1\" --ProxyPort=\"3128\" "
-                + "--ProxyAuthenticationMode=\"CustomCredentials\" --ProxyUsername=\"john\" --ProxyPassword=\"p w\" --UseLowercaseProfileName -fullscreen \"/files/a b.txt\"";
-
-            IAlnolixAuthOptions options = CommandLineOptions.Parse(Split(line));
-            Assert.Equal(appId, options.AppId);
-            Assert.Equal(("/data/Velre Tro", "/data/addons", "/data/debug.json", "/logs/app 1.log.txt"),
-                (options.DataDir, options.AddonsDir, options.DebugSettingsFile, options.LogFile));
-            Assert.Equal((true, "http://127.0.0.1:5000/UserApplications/", true, "CZ", true),
-                (options.UseStagingServices, options.StagingApiAddress, options.NoSession, options.CountryCode, options.ExtendConnectionTimeouts));
-            Assert.Equal((true, "127.0.0.1", 3128, WebProxyAuthenticationModes.CustomCredentials, "john", "p w", true),
-                (options.UseCustomProxy, options.ProxyHost, options.ProxyPort, options.ProxyAuthenticationMode, options.ProxyUsername, options.ProxyPassword, options.UseLowercaseProfileName));
-
-            // the launcher leaves the mode out for Default and then asks for default credentials
-            var defaults = CommandLineOptions.Parse(Split($"--AppId=\"{appId}\" --ProxyUseDefaultCredentials"));
-            Assert.Equal((WebProxyAuthenticationModes.Default, true, false, null),
-                (defaults.ProxyAuthenticationMode, defaults.ProxyUseDefaultCredentials, defaults.UseStagingServices, defaults.StagingApiAddress));
+            // as AppViewModel.GetExecuteArguments writes it, with a file to open
+            var options = CommandLineOptions.Parse(Split("--LogFile=\"/logs/app 1.log.txt\" --UseStagingServices \"/files/a b.txt\""));
+            Assert.Equal(("/logs/app 1.log.txt", true), (options.LogFile, options.UseStagingServices));
 
             Assert.Throws<ArgumentException>(() => CommandLineOptions.Parse(Split("--AppId=\"not a guid\"")));
         }

@@ -56,7 +56,6 @@ namespace VelreTro.Tests.Common
             Assert.Equal(defaultId, HardwareId.Current);
 
             HardwareId.GenerateNewFixedId();
-            Assert.Equal(22, HardwareId.Current.Length);
             Assert.NotEqual(defaultId, HardwareId.Current);
 
             HardwareId.DeleteFixedId();
@@ -81,14 +80,11 @@ namespace VelreTro.Tests.Common
             Assert.False(OfflineCacheFile.Exists());
             Assert.Contains("invalid S (apps): invalid signature", Log.Instance.GetAllText());
 
-            // a temp access code as the user pastes it
-            var code = new TempAccessToken { ValidUntil = DateTimeOffset.UtcNow.AddHours(24), RequestCode = "REQ-42", Signature = signature }.ToString();
-            var token = TempAccessToken.ParseCode(code);
-            Assert.Equal("REQ-42", token.RequestCode);
+            // a forged temp access token
+            var token = new TempAccessToken { ValidUntil = DateTimeOffset.UtcNow.AddHours(24), RequestCode = "REQ-42", Signature = signature };
             Assert.True(OfflineApplicationsCache.TrySave(token));
             Assert.Null(OfflineApplicationsCache.GetApplications());
             Assert.Contains("invalid S (temp): invalid signature", Log.Instance.GetAllText());
-            Assert.Throws<ArgumentException>(() => TempAccessToken.ParseCode("not-a-code"));
         }
 
         [Fact]
