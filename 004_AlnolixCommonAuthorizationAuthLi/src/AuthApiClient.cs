@@ -4,7 +4,6 @@ using System.ComponentModel;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
-using System.Net.Http.Json;
 using System.Security;
 using System.Threading;
 using System.Threading.Tasks;
@@ -102,15 +101,6 @@ namespace Alnolix.Common.Authorization.AuthLib
             return await CallApi<GetApplicationsResponse>(HttpMethod.Get, "", parameters, checkSignInStatus: checkSignInStatus, cancelToken: cancelToken);
         }
 
-        public async Task<GetFilesResponse> GetFileBuckets(Dictionary<Guid, Version> buckets, bool checkSignInStatus = true, CancellationToken cancelToken = default)
-        {
-            var parameters = new Dictionary<string, string>
-            {
-                ["buckets"] = string.Join(";", buckets.Select(b => $"{b.Key},{b.Value}"))
-            };
-            return await CallApi<GetFilesResponse>(HttpMethod.Get, "files", parameters, checkSignInStatus: checkSignInStatus, cancelToken: cancelToken);
-        }
-
         public async Task<GetVersionsResponse> GetBucketVersions(Guid bucketId, bool checkSignInStatus = true, CancellationToken cancelToken = default)
         {
             var parameters = new Dictionary<string, string> {
@@ -129,53 +119,11 @@ namespace Alnolix.Common.Authorization.AuthLib
             return await CallApi<UpdateHardwareIdResponse>(HttpMethod.Post, "updateHardwareId", parameters, checkSignInStatus: checkSignInStatus, cancelToken: cancelToken);
         }
 
-        public async Task<CanUseResponse> CanUseApplication(Guid appId, IEnumerable<Guid>? addonIds = null, Guid? sessionId = null, bool checkSignInStatus = true, CancellationToken cancelToken = default)
-        {
-            var parameters = new Dictionary<string, string> {
-                ["applicationId"] = appId.ToString()
-            };
-
-            if (addonIds?.Any() == true)
-                parameters.Add("addonIds", string.Join(",", addonIds));
-
-            if (sessionId != null)
-                parameters.Add("sessionId", sessionId.Value.ToString());
-
-            return await CallApi<CanUseResponse>(HttpMethod.Get, "canUse", parameters, checkSignInStatus: checkSignInStatus, cancelToken: cancelToken);
-        }
-
-        public async Task<SessionResponse> UpdateSession(Guid appId, Guid? sessionId, bool checkSignInStatus = true, CancellationToken cancelToken = default)
-        {
-            var parameters = new Dictionary<string, string> {
-                ["applicationId"] = appId.ToString(),
-                ["sessionId"] = sessionId.ToString()
-            };
-
-            return await CallApi<SessionResponse>(HttpMethod.Post, "session", parameters, checkSignInStatus: checkSignInStatus, cancelToken: cancelToken);
-        }
-
-        public async Task<ResponseBase> CloseSession(Guid appId, Guid sessionId, bool checkSignInStatus = true, CancellationToken cancelToken = default)
-        {
-            var parameters = new Dictionary<string, string> {
-                ["applicationId"] = appId.ToString(),
-                ["sessionId"] = sessionId.ToString()
-            };
-
-            return await CallApi<ResponseBase>(HttpMethod.Post, "closeSession", parameters, checkSignInStatus: checkSignInStatus, cancelToken: cancelToken);
-        }
-
-        public async Task<SignUrlResponse> SignGoogleRequest(string url, bool checkSignInStatus = true, CancellationToken cancelToken = default)
-        {
-            // The request body reuses SignUrlResponse purely as a carrier for the Url field.
-            var content = JsonContent.Create(new SignUrlResponse { Url = url });
-            return await CallApi<SignUrlResponse>(HttpMethod.Post, "signGoogleRequest", content: content, checkSignInStatus: checkSignInStatus, cancelToken: cancelToken);
-        }
-
         /// <summary>
         /// Parameters travel as request headers, not as query string or form data; the endpoint is
         /// relative to the base address, so it must not start with a slash.
         /// </summary>
-        private async Task<T> CallApi<T>(HttpMethod method, string endpoint, Dictionary<string, string>? parameters = null, HttpContent? content = null, 
+        private async Task<T> CallApi<T>(HttpMethod method, string endpoint, Dictionary<string, string>? parameters = null,
             bool checkSignInStatus = true, CancellationToken cancelToken = default)
             where T : ResponseBase
         {
@@ -205,9 +153,6 @@ namespace Alnolix.Common.Authorization.AuthLib
                 if (parameters != null)
                     foreach (var parameter in parameters)
                         httpRequest.Headers.Add(parameter.Key, parameter.Value);
-
-                if (content != null)
-                    httpRequest.Content = content;
 
                 try
                 {

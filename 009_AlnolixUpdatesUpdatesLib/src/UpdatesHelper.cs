@@ -53,15 +53,12 @@ namespace Alnolix.Updates.UpdatesLib
         }
 
         /// <summary>
-        /// Makes the zip the pending update: the zip and the manifest in UpdatesPaths.Pending. A package
-        /// that fails validation is removed again and reported with an UpdatesException.
+        /// Makes the zip that DownloadPackageZip wrote into UpdatesPaths.Pending the pending update by
+        /// saving the manifest beside it. A package that fails validation is removed again and reported
+        /// with an UpdatesException.
         /// </summary>
         public static Task CreatePendingUpdate(UpdatePackageManifest manifest, string zipFile) => Task.Run(() =>
         {
-            Directory.CreateDirectory(UpdatesPaths.Pending);
-            var pendingZip = Path.Combine(UpdatesPaths.Pending, manifest.ZipFile);
-            if (Path.GetFullPath(zipFile) != Path.GetFullPath(pendingZip))
-                File.Copy(zipFile, pendingZip, true);
             if (!ValidatePackage(manifest, UpdatesPaths.Pending, out var error))
             {
                 PrepareUpdatesDir();

@@ -5,14 +5,12 @@ namespace Alnolix.Updates.UpdatesLib
 {
     /// <summary>
     /// The folders the launcher and the Updater share, in Alnolix\Updates under the user's local
-    /// application data: %LOCALAPPDATA% where it is set (always on Windows), else the platform's own
-    /// folder for it. They are worked out anew on each use.
+    /// application data. They are worked out anew on each use.
     /// </summary>
     public static class UpdatesPaths
     {
         private static string Root => Path.Combine(
-            Environment.GetEnvironmentVariable("LOCALAPPDATA") is { Length: > 0 } localAppData ? localAppData : Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-            "Alnolix", "Updates");
+            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Alnolix", "Updates");
 
         /// <summary>
         /// The downloaded update waiting to be installed: its zip and manifest.json.

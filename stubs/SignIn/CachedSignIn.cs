@@ -1,10 +1,11 @@
 // Stand-in for a sign-in through the Azure AD B2C service, which is not rebuilt. It makes what MSAL
 // keeps after a real sign-in: its token cache (MSAL v3 JSON) holding one account with an id token,
 // an access token, a refresh token and the app's metadata, for the client, authority and scope the
-// auth library uses (read from its AzureB2C class as initialised, staging or not). The tokens carry the given email and name and are not signed (the library never
-// checks their signature). The caller stores the bytes where the library reads its token cache (the
-// library's own LocalFileStorage of that cache); MSAL's silent sign-in then answers from that cache
-// with no network, until the access token expires.
+// auth library uses (read from its AzureB2C class as initialised, staging or not). The tokens
+// carry the given email and name and are not signed (the library never checks their signature).
+// The caller stores the bytes where the library reads its token cache (the library's own
+// LocalFileStorage of that cache); MSAL's silent sign-in then answers from that cache with no
+// network, until the access token expires.
 using System;
 using System.Linq;
 using System.Reflection;

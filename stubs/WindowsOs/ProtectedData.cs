@@ -19,7 +19,6 @@ namespace System.Security.Cryptography
 
         public static byte[] Protect(byte[] userData, byte[] optionalEntropy, DataProtectionScope scope)
         {
-            ArgumentNullException.ThrowIfNull(userData);
             var nonce = RandomNumberGenerator.GetBytes(NonceSize);
             var result = new byte[NonceSize + TagSize + userData.Length];
             using (var aes = new AesGcm(GetKey(optionalEntropy), TagSize))
@@ -30,7 +29,6 @@ namespace System.Security.Cryptography
 
         public static byte[] Unprotect(byte[] encryptedData, byte[] optionalEntropy, DataProtectionScope scope)
         {
-            ArgumentNullException.ThrowIfNull(encryptedData);
             if (encryptedData.Length < NonceSize + TagSize)
                 throw new CryptographicException("The data is not protected data.");
             var result = new byte[encryptedData.Length - NonceSize - TagSize];

@@ -5,17 +5,11 @@ namespace Microsoft.Win32
     internal enum PowerModes
     {
         Resume = 1,
-        StatusChange = 2,
         Suspend = 3
     }
 
     internal class PowerModeChangedEventArgs : System.EventArgs
     {
-        public PowerModeChangedEventArgs(PowerModes mode)
-        {
-            Mode = mode;
-        }
-
         public PowerModes Mode { get; }
     }
 

@@ -40,27 +40,6 @@ namespace Alnolix.Common.Authorization.UserApplicationsApiModel.TempAccess
             }
         }
 
-        public override string ToString()
-        {
-            var s1 = Encode(ValidUntil.Ticks.ToString());
-            var s2 = Encode(Signature);
-            var s3 = Encode(RequestCode);
-
-            // Order is ticks, RequestCode, Signature, matching the indices ParseCode reads.
-            return s1 + _delimiter + s3 + _delimiter + s2;
-        }
-
-        /// <summary>
-        /// Reversed text as UTF-8 Base64; Base64 never contains "-", so the delimiter cannot occur
-        /// inside a part.
-        /// </summary>
-        private static string Encode(string s)
-        {
-            var reversed = Reverse(s);
-
-            return Convert.ToBase64String(Encoding.UTF8.GetBytes(reversed));
-        }
-
         private static string Decode(string s)
         {
             var b = Convert.FromBase64String(s);

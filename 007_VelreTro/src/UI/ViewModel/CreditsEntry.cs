@@ -5,7 +5,7 @@ namespace VelreTro.UI.ViewModel;
 
 /// <summary>
 /// A package the launcher ships with, as the About panel's credits list shows it: its name, a
-/// button to its package page and its licence, whose text ShowLicense shows or hides.
+/// button to its project page and its licence, whose text ShowLicense shows or hides.
 /// </summary>
 public class CreditsEntry : INotifyPropertyChanged
 {
@@ -27,24 +27,25 @@ public class CreditsEntry : INotifyPropertyChanged
     /// </summary>
     public static IReadOnlyList<CreditsEntry> All { get; } = new[]
     {
-        new CreditsEntry("Newtonsoft.Json"),
-        new CreditsEntry("Microsoft.Identity.Client"),
-        new CreditsEntry("System.IdentityModel.Tokens.Jwt"),
-        new CreditsEntry("BouncyCastle.Cryptography"),
-        new CreditsEntry("DeviceId"),
-        new CreditsEntry("CommandLineParser"),
-        new CreditsEntry("Meziantou.Framework.Win32.CredentialManager"),
-        new CreditsEntry("Material.Icons"),
-        new CreditsEntry("H.NotifyIcon.Wpf"),
+        new CreditsEntry("Newtonsoft.Json", "https://www.newtonsoft.com/json"),
+        new CreditsEntry("Microsoft.Identity.Client", "https://go.microsoft.com/fwlink/?linkid=844761"),
+        new CreditsEntry("System.IdentityModel.Tokens.Jwt", "https://github.com/AzureAD/azure-activedirectory-identitymodel-extensions-for-dotnet"),
+        new CreditsEntry("BouncyCastle.Cryptography", "https://www.bouncycastle.org/stable/nuget/csharp/website"),
+        new CreditsEntry("DeviceId", "https://github.com/MatthewKing/DeviceId"),
+        new CreditsEntry("CommandLineParser", "https://github.com/commandlineparser/commandline"),
+        new CreditsEntry("Meziantou.Framework.Win32.CredentialManager", "https://github.com/meziantou/Meziantou.Framework"),
+        new CreditsEntry("Material.Icons", "https://github.com/SKProCH/Material.Icons/"),
+        new CreditsEntry("H.NotifyIcon.Wpf", "https://github.com/HavenDV/H.NotifyIcon"),
     };
 
-    public CreditsEntry(string name)
+    public CreditsEntry(string name, string url)
     {
         Name = name;
+        Url = url;
     }
 
     public string Name { get; }
-    public string Url => "https://www.nuget.org/packages/" + Name;
+    public string Url { get; }
     public string License => "MIT License";
     public string LicenseText => MitLicenseText;
 
