@@ -27,7 +27,8 @@ namespace VelreTro.Tests.Updates
 
         public UpdatesTests()
         {
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(_root, "appdata"));
+            // made first: a folder that does not exist would give an empty local application data path
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(_root, "appdata")).FullName);
             _serverFolder = Directory.CreateDirectory(Path.Combine(_root, "server", "launcher", "updates")).FullName;
             _servers = StubServers.Start(0, Path.Combine(_root, "server"));
             _updatesUrl = _servers.BaseAddress + "launcher/updates";
