@@ -18,6 +18,9 @@ namespace VelreTro.Tests.Authorization
             var parsed = TempAccessToken.ParseCode(token.ToString());
 
             Assert.Equal((token.ValidUntil, token.RequestCode, token.Signature), (parsed.ValidUntil, parsed.RequestCode, parsed.Signature));
+            // an expiry given in another time zone reads back as the same instant
+            token.ValidUntil = new DateTimeOffset(2030, 1, 2, 3, 4, 5, TimeSpan.FromHours(2));
+            Assert.Equal(token.ValidUntil, TempAccessToken.ParseCode(token.ToString()).ValidUntil);
             Assert.Throws<ArgumentException>(() => TempAccessToken.ParseCode("not-a-code"));
         }
 

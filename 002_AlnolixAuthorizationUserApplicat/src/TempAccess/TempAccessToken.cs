@@ -42,11 +42,11 @@ namespace Alnolix.Authorization.UserApplicationsApiModel.TempAccess
 
         public override string ToString()
         {
-            var s1 = Encode(ValidUntil.Ticks.ToString());
+            var s1 = Encode(ValidUntil.UtcTicks.ToString());
             var s2 = Encode(Signature);
             var s3 = Encode(RequestCode);
 
-            // Order is ticks, RequestCode, Signature, matching the indices ParseCode reads.
+            // Order is UTC ticks, RequestCode, Signature, matching the indices ParseCode reads.
             return s1 + _delimiter + s3 + _delimiter + s2;
         }
 
