@@ -57,6 +57,10 @@ namespace VelreTro.Tests.Authorization
             Assert.Equal(AuthenticationStatuses.Offline, UserAuthentication.Status);
             Assert.Equal(accessToken, UserAuthentication.AccessToken);
             Assert.Equal("ann@example.com", UserAuthentication.UserInfo.Email);
+
+            // connected again, the user signs in: the fresh tokens are no longer offline
+            await UserAuthentication.SignIn(System.IntPtr.Zero);
+            Assert.Equal(AuthenticationStatuses.OK, UserAuthentication.Status);
         }
 
         [Fact]

@@ -62,6 +62,10 @@ namespace VelreTro.Tests.Common
             {
                 settings.ForceAuthOffline = false;
             }
+
+            // connected again, the user signs in: the fresh tokens are no longer offline
+            await UserAuthentication.SignIn(IntPtr.Zero);
+            Assert.Equal(AuthenticationStatuses.OK, UserAuthentication.Status);
         }
     }
 

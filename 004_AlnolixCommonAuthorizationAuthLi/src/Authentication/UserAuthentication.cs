@@ -157,6 +157,7 @@ namespace Alnolix.Common.Authorization.AuthLib.Authentication
             _idTokenString = result.IdToken;
             _idToken = new JwtSecurityToken(_idTokenString);
             AccessToken = result.AccessToken;
+            _isOfflineToken = false;
             SaveToOfflineCache();
         }
 

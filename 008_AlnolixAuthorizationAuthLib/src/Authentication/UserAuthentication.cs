@@ -191,6 +191,7 @@ namespace Alnolix.Authorization.AuthLib.Authentication
             _idTokenString = result.IdToken;
             _idToken = new JwtSecurityToken(_idTokenString);
             AccessToken = result.AccessToken;
+            _isOfflineToken = false;
 
             // Every successful authentication overwrites the offline copy.
             SaveToOfflineCache();
