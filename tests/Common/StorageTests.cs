@@ -43,6 +43,30 @@ namespace VelreTro.Tests.Common
             Assert.Null(json.Load(checkExists: true));
         }
 
+        [Fact]
+        public void LocalFileStorage_WhoseKeyFileCannotBeRead_ThrowsAndKeepsTheKey()
+        {
+            CommonSetup.EnsureInitialized();
+            var id = Guid.NewGuid();
+            new LocalFileStorage(id).SaveBytes(Encoding.UTF8.GetBytes("kept"));
+            var keyPath = Path.Combine(LocalFileStorage.DataDir, new LocalFileStorage(id).GetNamesInfo().Split("k:")[1]);
+
+            // another program holds the key file until the storage has given up reading it
+            var locked = File.Open(keyPath, FileMode.Open, FileAccess.Read, FileShare.None);
+            void Release(object s, LogMessage m) { if (m.Text.Contains($"load local file storage key: {id}")) locked.Dispose(); }
+            Log.Instance.MessageAdded += Release;
+            try
+            {
+                Assert.ThrowsAny<IOException>(() => new LocalFileStorage(id));
+            }
+            finally
+            {
+                Log.Instance.MessageAdded -= Release;
+                locked.Dispose();
+            }
+            Assert.Equal("kept", Encoding.UTF8.GetString(new LocalFileStorage(id).LoadBytes()));
+        }
+
         private static string FilePath(LocalFileStorage storage) =>
             Path.Combine(LocalFileStorage.DataDir, storage.GetNamesInfo().Split(',')[0].Substring("f:".Length));
 

@@ -23,7 +23,7 @@ namespace Alnolix.Common.Authorization.AuthLib.Utils
         /// </summary>
         public static string DataDir { get; set; } = Path.GetDirectoryName(System.Reflection.Assembly.GetEntryAssembly().Location);
 
-        private static Random _rand = new Random();
+        private static Random _rand = Random.Shared;
 
         private static object _parentLock = new object();
         /// <summary>
@@ -68,8 +68,8 @@ namespace Alnolix.Common.Authorization.AuthLib.Utils
             // when entropy is the same, then the key can be decrypted
             // try to load entropy from file or create new one
             byte[] entropyBaseBytes;
-            // A missing or unreadable key file generates new entropy, after which any older data
-            // file can no longer be located or decrypted.
+            // A missing key file generates new entropy, after which any older data file can no
+            // longer be located or decrypted; a key file that exists but cannot be read throws.
             if (!TryLoadKey(out entropyBaseBytes))
             {
                 // create new key file
@@ -268,6 +268,7 @@ namespace Alnolix.Common.Authorization.AuthLib.Utils
             catch (Exception ex)
             {
                 Log.Instance.WriteException(ex, $"load local file storage key: {_storageId}", LogLevels.Warning);
+                throw;
             }
 
             key = null;

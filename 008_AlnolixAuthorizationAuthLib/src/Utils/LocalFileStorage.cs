@@ -16,7 +16,7 @@ namespace Alnolix.Authorization.AuthLib.Utils
 	/// </summary>
 	public class LocalFileStorage
 	{
-		private static Random _rand = new Random();
+		private static Random _rand = Random.Shared;
 		private static object _parentLock = new object(); 
 		private static Dictionary<string, object> _locks = new Dictionary<string, object>();
 
@@ -49,8 +49,8 @@ namespace Alnolix.Authorization.AuthLib.Utils
 
 			_keyName = idHash.GetHashString();
 
-			// A key file that cannot be read is treated as absent, so a new key is generated and
-			// any existing data file becomes unreachable under its new name.
+			// A missing key file makes a new key, and any existing data file becomes unreachable
+			// under its new name; a key file that exists but cannot be read throws.
 			if (TryLoadKey(out var key))
 			{
 				// key ok
@@ -187,6 +187,7 @@ namespace Alnolix.Authorization.AuthLib.Utils
 			catch (Exception ex)
 			{
 				Log.Instance.WriteException(ex, $"load local file storage key: {_storageId}", LogLevels.Verbose);
+				throw;
 			}
 
 			key = null;
