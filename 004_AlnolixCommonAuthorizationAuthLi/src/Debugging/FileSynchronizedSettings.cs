@@ -14,7 +14,8 @@ namespace Alnolix.Common.Authorization.AuthLib.Debugging
     {
         public static T Current { get; } = new T();
 
-        private static readonly Random _rand = new Random();
+        private static readonly Random _rand = Random.Shared;
+        private static readonly object _populateLock = new object();
         private static FileSystemWatcher _watcher;
         private static string _watchedFile;
 
@@ -92,7 +93,7 @@ namespace Alnolix.Common.Authorization.AuthLib.Debugging
             {
                 var strSettings = await DelayFileRead();
 
-                JsonConvert.PopulateObject(strSettings, Current);
+                lock (_populateLock) JsonConvert.PopulateObject(strSettings, Current);
                 return true;
             }
 
@@ -100,7 +101,7 @@ namespace Alnolix.Common.Authorization.AuthLib.Debugging
 
             // A missing file resets Current to a fresh T's values. The round trip through JSON is
             // needed because PopulateObject only takes JSON text.
-            JsonConvert.PopulateObject(JsonConvert.SerializeObject(new T()), Current);
+            lock (_populateLock) JsonConvert.PopulateObject(JsonConvert.SerializeObject(new T()), Current);
             return false;
         }
 

@@ -11,7 +11,8 @@ namespace Alnolix.Authorization.AuthLib.Debugging
 	/// </summary>
 	public class FileSynchronizedSettings<T> where T : new()
 	{
-		static Random _rand = new Random();
+		static Random _rand = Random.Shared;
+		static readonly object _populateLock = new object();
 
 		public static T Current { get; } = new T();
 
@@ -84,7 +85,7 @@ namespace Alnolix.Authorization.AuthLib.Debugging
 			{
 				var s = await DelayFileRead();
 
-				Newtonsoft.Json.JsonConvert.PopulateObject(s, Current);
+				lock (_populateLock) Newtonsoft.Json.JsonConvert.PopulateObject(s, Current);
 				return true;
 			}
 
@@ -92,7 +93,7 @@ namespace Alnolix.Authorization.AuthLib.Debugging
 
 			// A missing file resets every property to its default value instead of keeping the
 			// previous values.
-			Newtonsoft.Json.JsonConvert.PopulateObject(Newtonsoft.Json.JsonConvert.SerializeObject(new T()), Current);
+			lock (_populateLock) Newtonsoft.Json.JsonConvert.PopulateObject(Newtonsoft.Json.JsonConvert.SerializeObject(new T()), Current);
 			return false;
 		}
 
