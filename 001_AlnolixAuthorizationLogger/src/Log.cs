@@ -113,7 +113,7 @@ namespace Alnolix.Authorization.Logger
             var txt = $"--- Object ({header})\n";
             // Indented JSON spans several lines, so the whole block is one multi-line message.
             txt += obj != null ? JsonConvert.SerializeObject(obj, Formatting.Indented) : "null";
-            txt += "------";
+            txt += "\n------";
             Write(txt, logLevel);
         }
 

@@ -121,7 +121,7 @@ namespace Alnolix.Common.Logger
             var json = $"--- Object ({header})\n";
             // Indented serialization can span many lines, all stored as one message.
             json += obj != null ? Newtonsoft.Json.JsonConvert.SerializeObject(obj, Newtonsoft.Json.Formatting.Indented) : "null";
-            json += "------";
+            json += "\n------";
 
             // Write
             this.Write(json, logLevel);
