@@ -95,7 +95,7 @@ namespace VelreTro.Downloads
                     using (var response = await _httpClient.GetAsync(appViewModel.App.Icon.URL,
                         HttpCompletionOption.ResponseHeadersRead, cancelToken))
                     {
-                        using (var contentStream = await response.Content.ReadAsStreamAsync())
+                        using (var contentStream = await response.EnsureSuccessStatusCode().Content.ReadAsStreamAsync())
                         {
                             using (var fileStream = File.Open(appViewModel.LocalIconPath, FileMode.Create))
                             {
@@ -248,7 +248,7 @@ namespace VelreTro.Downloads
 
                             using (HttpResponseMessage response = await _httpClient.GetAsync(item.RemoteFile.URL,
                                 HttpCompletionOption.ResponseHeadersRead, cancelToken))
-                            using (Stream contentStream = await response.Content.ReadAsStreamAsync())
+                            using (Stream contentStream = await response.EnsureSuccessStatusCode().Content.ReadAsStreamAsync())
                             using (var fileStream = File.Open(item.LocalPath, FileMode.Create))
                             {
                                 // Each callback's first argument is added to the shared total, so
