@@ -5,6 +5,7 @@ using System.Collections.Specialized;
 using System.ComponentModel;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Alnolix.Common.Authorization.AuthLib;
 using Alnolix.Common.Authorization.AuthLib.Data;
@@ -322,8 +323,8 @@ public class AppViewModel: INotifyPropertyChanged, IDisposable
         
         if (LauncherSettings.Current.ProxyAuthenticationMode == WebProxyAuthenticationModes.CustomCredentials)
         {
-            args.Add($"--{nameof(CommandLineOptions.ProxyUsername)}=\"{LauncherSettings.Current.ProxyUsername}\"");
-            args.Add($"--{nameof(CommandLineOptions.ProxyPassword)}=\"{LauncherSettings.Current.ProxyPassword}\"");
+            args.Add($"--{nameof(CommandLineOptions.ProxyUsername)}=\"{EscapeQuoted(LauncherSettings.Current.ProxyUsername)}\"");
+            args.Add($"--{nameof(CommandLineOptions.ProxyPassword)}=\"{EscapeQuoted(LauncherSettings.Current.ProxyPassword)}\"");
         }
         else args.Add($"--{nameof(CommandLineOptions.ProxyUseDefaultCredentials)}");
         
@@ -340,6 +341,13 @@ public class AppViewModel: INotifyPropertyChanged, IDisposable
         
         return string.Join(' ', args);
     }
+
+    /// <summary>
+    /// The value as it goes between quotes on a command line: each quote is escaped and the
+    /// backslashes before a quote or at the end are doubled, so the started app reads it unchanged.
+    /// </summary>
+    private static string EscapeQuoted(string? value) =>
+        Regex.Replace(Regex.Replace(value ?? "", @"(\\*)""", @"$1$1\"""), @"(\\+)$", "$1$1");
 
     public void AddFilesToOpen(IEnumerable<string> files)
     {
