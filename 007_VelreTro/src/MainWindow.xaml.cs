@@ -1289,13 +1289,14 @@ namespace VelreTro
             var appProcess = Process.Start(exePath, arguments);
             if (appProcess != null)
             {
-                _runningAppProcesses.Add(new AppProcess()
-                {
-                    ProcessID = appProcess.Id,
-                    AppId = appId,
-                    AppName = appName,
-                    ExePath = exePath
-                });
+                lock (_runningAppProcesses)
+                    _runningAppProcesses.Add(new AppProcess()
+                    {
+                        ProcessID = appProcess.Id,
+                        AppId = appId,
+                        AppName = appName,
+                        ExePath = exePath
+                    });
             }
         }
 
@@ -1303,8 +1304,11 @@ namespace VelreTro
         {
             // Exited processes are removed on every query, so the list only holds processes that
             // are still alive.
-            _runningAppProcesses.RemoveAll(p => p.IsRunning() == false);
-            return _runningAppProcesses.ToArray();
+            lock (_runningAppProcesses)
+            {
+                _runningAppProcesses.RemoveAll(p => p.IsRunning() == false);
+                return _runningAppProcesses.ToArray();
+            }
         }
 
         private bool IsAppProcessRunning(Guid appId)

@@ -21,7 +21,7 @@ namespace VelreTro.Local
         {
             try
             {
-                var process = Process.GetProcessById(ProcessID);
+                using var process = Process.GetProcessById(ProcessID);
                 if (process != null && !process.HasExited)
                 {
                     return true;

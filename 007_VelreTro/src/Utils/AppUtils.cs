@@ -239,10 +239,10 @@ namespace VelreTro.Utils
       try
       {
         // Presence of the key alone counts as registered; its command path is not checked.
-        return Microsoft.Win32.Registry.CurrentUser
-          .OpenSubKey("SOFTWARE")
-          ?.OpenSubKey("Classes")
-          ?.OpenSubKey("invcloud") != null;
+        using var software = Microsoft.Win32.Registry.CurrentUser.OpenSubKey("SOFTWARE");
+        using var classes = software?.OpenSubKey("Classes");
+        using var invcloud = classes?.OpenSubKey("invcloud");
+        return invcloud != null;
       }
       catch (Exception ex)
       {

@@ -294,7 +294,8 @@ namespace VelreTro.UI.Dialogs
 				if (e.Data.GetDataPresent(DataFormats.FileDrop))
 				{
 					var files = (string[])e.Data.GetData(DataFormats.FileDrop);
-					foreach (var filePath in files)
+					// Only files are attached; a dropped folder is skipped.
+					foreach (var filePath in files.Where(File.Exists))
 					{
 						AddFile(new FileInfo(filePath));
 					}

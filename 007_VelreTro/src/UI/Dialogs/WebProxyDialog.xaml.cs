@@ -186,11 +186,11 @@ namespace VelreTro.UI.Dialogs
 					}
 				}
 
+				// Runs even when the custom proxy is off; a blank or non-numeric port then throws
+				// and is reported by the catch below, before any setting is changed.
+				LauncherSettings.Current.ProxyPort = int.Parse(_model.Port);
 				LauncherSettings.Current.UseCustomProxy = _model.UseCustom;
 				LauncherSettings.Current.ProxyHost = _model.Host;
-				// Runs even when the custom proxy is off; a blank or non-numeric port then throws
-				// and is reported by the catch below, so nothing past this line is saved.
-				LauncherSettings.Current.ProxyPort = int.Parse(_model.Port);
 				LauncherSettings.Current.ProxyAuthenticationMode = _model.AuthenticationMode == 0 && !_model.UseCustom ? WebProxyAuthenticationModes.Default : (WebProxyAuthenticationModes)_model.AuthenticationMode;
 				LauncherSettings.Current.ProxyUsername = _model.Username;
 				LauncherSettings.Current.ProxyPassword = _model.Password;
