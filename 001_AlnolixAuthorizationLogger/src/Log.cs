@@ -33,10 +33,13 @@ namespace Alnolix.Authorization.Logger
                     // Logged before the path changes, so this line goes to the old file and is
                     // also included when the new file is rewritten.
                     Write("setting log file: " + (value ?? "none"));
-                    _logFile = value;
-                    // A full flush deletes the target file and writes every message held so far,
-                    // not just the ones since the last flush.
-                    TryFlushToFile(true);
+                    lock (_messages)
+                    {
+                        _logFile = value;
+                        // A full flush deletes the target file and writes every message held so
+                        // far, not just the ones since the last flush.
+                        TryFlushToFile(true);
+                    }
                 }
             }
         }
@@ -66,10 +69,14 @@ namespace Alnolix.Authorization.Logger
         public void Write(string text, LogLevels logLevel = LogLevels.Standard)
         {
             var m = new LogMessage { Level = logLevel, Timestamp = DateTime.Now, Text = text };
-            _messages.Add(m);
-            // Flushing happens before listeners are notified, so a handler that writes to the log
-            // appends after this message.
-            TryFlushToFile();
+            // Writers on several threads add and flush one at a time, so no message is lost or
+            // written twice. Flushing happens before listeners are notified, so a handler that
+            // writes to the log appends after this message.
+            lock (_messages)
+            {
+                _messages.Add(m);
+                TryFlushToFile();
+            }
             MessageAdded?.Invoke(this, m);
         }
 
@@ -158,7 +165,11 @@ namespace Alnolix.Authorization.Logger
         /// <summary>
         /// Lower enum values are less detailed, so Trace (the highest) includes every level.
         /// </summary>
-        public string GetAllText(LogLevels logLevel = LogLevels.Trace) => string.Join(Environment.NewLine, _messages.Where(m => m.Level <= logLevel));
+        public string GetAllText(LogLevels logLevel = LogLevels.Trace)
+        {
+            lock (_messages)
+                return string.Join(Environment.NewLine, _messages.Where(m => m.Level <= logLevel));
+        }
 
         void TryFlushToFile(bool fullFlush = false)
         {

@@ -58,10 +58,14 @@ namespace Alnolix.Common.Logger
                 Timestamp = DateTime.Now,
                 Text = text,
             };
-            this._messages.Add(m);
-            // Flushing runs before the event is raised, so listeners see the message after the
-            // file write was attempted.
-            this.TryFlushToFile();
+            // Writers on several threads add and flush one at a time, so no message is lost or
+            // written twice. Flushing runs before the event is raised, so listeners see the
+            // message after the file write was attempted.
+            lock (this._messages)
+            {
+                this._messages.Add(m);
+                this.TryFlushToFile();
+            }
 
             // Raise event
             this.MessageAdded?.Invoke(this, m);
@@ -187,8 +191,11 @@ namespace Alnolix.Common.Logger
         {
             // Levels are ordered by detail, so the default Trace includes every message and
             // Standard only the least detailed.
-            var allText = string.Join(Environment.NewLine, this._messages.Where(m => m.Level <= logLevel));
-            return allText;
+            lock (this._messages)
+            {
+                var allText = string.Join(Environment.NewLine, this._messages.Where(m => m.Level <= logLevel));
+                return allText;
+            }
         }
 
         // Log all messages not yet written to the file
@@ -252,13 +259,16 @@ namespace Alnolix.Common.Logger
             get => this._logFile;
             set
             {
-                if (this._logFile != value)
+                lock (this._messages)
                 {
-                    this._logFile = value;
-                    this._failedFlushesCount = 0;
-                    // The counter is reset first so the new file is tried immediately instead of
-                    // waiting out the old delay.
-                    this.TryFlushToFile(true);
+                    if (this._logFile != value)
+                    {
+                        this._logFile = value;
+                        this._failedFlushesCount = 0;
+                        // The counter is reset first so the new file is tried immediately instead
+                        // of waiting out the old delay.
+                        this.TryFlushToFile(true);
+                    }
                 }
             }
         }

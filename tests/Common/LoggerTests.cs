@@ -1,5 +1,7 @@
 using System.IO;
+using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using Alnolix.Common.Logger;
 using Xunit;
 
@@ -43,6 +45,20 @@ namespace VelreTro.Tests.Common
             Assert.Contains("log start time:", lines[0]);
             Assert.Contains(lines, l => l.EndsWith("] written during back-off"));
             Assert.Contains(lines, l => l.EndsWith("] after the delay"));
+        }
+
+        [Fact]
+        public void Log_WritesFromParallelDownloadWorkers_ReachTheFileOnceEach()
+        {
+            var log = new Log();
+            var file = Path.Combine(Directory.CreateTempSubdirectory("common-log-").FullName, "a.log.txt");
+            log.LogFile = file;
+
+            Parallel.For(0, 6, worker => { for (var i = 0; i < 300; i++) log.Write($"worker {worker} file {i}"); });
+
+            var written = File.ReadAllLines(file).Where(l => l.Contains("] worker ")).Select(l => l.Substring(l.IndexOf("] worker "))).ToList();
+            Assert.Equal(1800, written.Count);
+            Assert.Equal(1800, written.Distinct().Count());
         }
     }
 }
