@@ -95,7 +95,14 @@ namespace VelreTro.Downloads
                     using (var response = await _httpClient.GetAsync(appViewModel.App.Icon.URL,
                         HttpCompletionOption.ResponseHeadersRead, cancelToken))
                     {
-                        using (var contentStream = await response.EnsureSuccessStatusCode().Content.ReadAsStreamAsync())
+                        // An error status keeps the stored icon and counts as a failed call, but
+                        // does not stop the refresh of the other applications.
+                        if (!response.IsSuccessStatusCode)
+                        {
+                            LastCallFailed = true;
+                            return;
+                        }
+                        using (var contentStream = await response.Content.ReadAsStreamAsync())
                         {
                             using (var fileStream = File.Open(appViewModel.LocalIconPath, FileMode.Create))
                             {
