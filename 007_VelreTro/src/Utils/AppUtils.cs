@@ -224,6 +224,8 @@ namespace VelreTro.Utils
 
       foreach (DirectoryInfo diSourceSubDir in source.GetDirectories())
       {
+        // A target made directly inside the source is not copied into itself.
+        if (string.Equals(diSourceSubDir.FullName, target.FullName, StringComparison.OrdinalIgnoreCase)) continue;
         DirectoryInfo nextTargetSubDir = target.CreateSubdirectory(diSourceSubDir.Name);
         CopyFolderContents(diSourceSubDir, nextTargetSubDir);
       }
