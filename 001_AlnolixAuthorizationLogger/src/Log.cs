@@ -97,9 +97,9 @@ namespace Alnolix.Authorization.Logger
             sb.AppendLine($"{ex.GetType()}: {ex.Message}");
             sb.AppendLine("------");
 
-            if (ex is ICustomLoggedException iex2 && iex2.ExtraLogDetails != null)
+            if (ex is ICustomLoggedException customEx && customEx.ExtraLogDetails != null)
             {
-                sb.AppendLine(iex2.ExtraLogDetails);
+                sb.AppendLine(customEx.ExtraLogDetails);
                 sb.AppendLine("------");
             }
 

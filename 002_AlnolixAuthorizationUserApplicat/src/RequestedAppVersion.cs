@@ -10,7 +10,7 @@ namespace Alnolix.Authorization.UserApplicationsApiModel
         /// </summary>
         public override string ToString()
         {
-            return (Version?.ToString() ?? Channel.ToString());
+            return Version ?? Channel.ToString();
         }
     }
 }

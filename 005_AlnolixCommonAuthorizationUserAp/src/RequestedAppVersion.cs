@@ -12,6 +12,6 @@ namespace Alnolix.Common.Authorization.UserApplicationsApiModel
         /// <summary>
         /// Prints the version if set, otherwise the channel name.
         /// </summary>
-        public override string ToString() => Version?.ToString() ?? Channel.ToString();
+        public override string ToString() => Version ?? Channel.ToString();
     }
 }

@@ -193,8 +193,7 @@ namespace Alnolix.Common.Logger
             // Standard only the least detailed.
             lock (this._messages)
             {
-                var allText = string.Join(Environment.NewLine, this._messages.Where(m => m.Level <= logLevel));
-                return allText;
+                return string.Join(Environment.NewLine, this._messages.Where(m => m.Level <= logLevel));
             }
         }
 
@@ -227,10 +226,10 @@ namespace Alnolix.Common.Logger
                 }
 
                 // Get all lines not flushed yet
-                var allMsg = this._messages.GetRange(this._flushIndex, this._messages.Count - this._flushIndex);
+                var messagesToFlush = this._messages.GetRange(this._flushIndex, this._messages.Count - this._flushIndex);
 
                 // Write
-                File.AppendAllLines(this._logFile, allMsg.Select(m => m.ToString()));
+                File.AppendAllLines(this._logFile, messagesToFlush.Select(m => m.ToString()));
                 // The index moves only after a successful append; on failure the same range is
                 // retried later.
                 this._flushIndex = this._messages.Count;

@@ -20,9 +20,9 @@ namespace Alnolix.Authorization.UserApplicationsApiModel.Utils
 
         public static AppVersion FromAssembly(Assembly a)
         {
-            var infoVersionAttr = a.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion;
+            var informationalVersion = a.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion;
 
-            if (infoVersionAttr != null && TryParse(infoVersionAttr, out var x))
+            if (informationalVersion != null && TryParse(informationalVersion, out var x))
             {
                 return x;
             }

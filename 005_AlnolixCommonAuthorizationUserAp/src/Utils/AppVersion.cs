@@ -32,12 +32,12 @@ namespace Alnolix.Common.Authorization.UserApplicationsApiModel.Utils
         {
             // Splits at the first character that is neither digit nor dot: "1.2.3-beta" gives
             // Version 1.2.3 and suffix "-beta".
-            var matches = new Regex(@"[^0-9\.]").Match(t);
+            var match = new Regex(@"[^0-9\.]").Match(t);
 
-            if (matches.Success)
+            if (match.Success)
             {
                 // Throws when the numeric part is not a valid Version, such as "beta" or "1".
-                return new AppVersion(new Version(t.Substring(0, matches.Index)), t.Substring(matches.Index));
+                return new AppVersion(new Version(t.Substring(0, match.Index)), t.Substring(match.Index));
             }
             else
             {
