@@ -216,13 +216,13 @@ namespace Alnolix.Common.Authorization.AuthLib.Authentication
                 // entries into the in-memory cache instead of clearing it first.
                 client.UserTokenCache.SetBeforeAccess(args =>
                     args.TokenCache.DeserializeMsalV3(RestoreMsalV3TokenCache(), false)
-                ); // cachebeforeaccesscall
+                );
 
                 // Written after every access, reads included, because HasStateChanged is not
                 // checked.
                 client.UserTokenCache.SetAfterAccess(args =>
                     SaveMsalV3TokenCache(args.TokenCache.SerializeMsalV3())
-                ); // cacheafteraccesscall
+                );
 
                 return client;
             }
@@ -247,11 +247,11 @@ namespace Alnolix.Common.Authorization.AuthLib.Authentication
             return _localStorage.LoadBytes(true, false);
         }
 
-        private static void SaveMsalV3TokenCache(byte[] token)
+        private static void SaveMsalV3TokenCache(byte[] tokenCache)
         {
-            _localStorage.SaveBytes(token);
+            _localStorage.SaveBytes(tokenCache);
         }
 
         #endregion
-    } // classsignin
+    }
 }

@@ -29,12 +29,12 @@ namespace Alnolix.Common.Authorization.AuthLib.Exceptions
         {
             get
             {
-                var s = "none";
+                var details = "none";
                 if (HttpException != null)
                 {
-                    s = "Http exception: " + HttpException.GetType().ToString() + ": " + HttpException.Message;
+                    details = "Http exception: " + HttpException.GetType().ToString() + ": " + HttpException.Message;
                 }
-                return s;
+                return details;
             }
         }
     }

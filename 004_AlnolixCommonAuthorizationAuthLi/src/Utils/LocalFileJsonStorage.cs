@@ -34,7 +34,7 @@ namespace Alnolix.Common.Authorization.AuthLib.Utils
                 if (bytes != null)
                 {
                     var jsonString = Encoding.UTF8.GetString(bytes);
-                    var obj = JsonConvert.DeserializeObject<T>(jsonString, Serialization.DefaultSettings);
+                    var deserialized = JsonConvert.DeserializeObject<T>(jsonString, Serialization.DefaultSettings);
 
                     // Trace logs write the decrypted content in plain text.
                     if (_writeTraceLogs)
@@ -43,10 +43,10 @@ namespace Alnolix.Common.Authorization.AuthLib.Utils
                             $"TRACE storage load {_storageId}, json: {jsonString}", LogLevels.Info);
 
                         Log.Instance.Write(
-                            $"TRACE storage load {_storageId}, obj: {obj}", LogLevels.Info);
+                            $"TRACE storage load {_storageId}, obj: {deserialized}", LogLevels.Info);
                     }
 
-                    return obj;
+                    return deserialized;
                 }
             }
             catch (Exception ex)

@@ -123,10 +123,10 @@ namespace Alnolix.Authorization.AuthLib.Authentication
                 var accounts = await Client.GetAccountsAsync(PolicySignIn);
 
                 // A debug switch that can force the offline path before the token request.
-                FileSynchronizedSettings<AuthLibDebugSettings>.Current.ThrowIfForceOffline("ForceAuthOffline");
+                FileSynchronizedSettings<AuthLibDebugSettings>.Current.ThrowIfForceOffline(nameof(AuthLibDebugSettings.ForceAuthOffline));
 
-                var authTask = Client.AcquireTokenSilent(ApiScopes, accounts.FirstOrDefault());
-                return await authTask.ExecuteAsync(cancelToken);
+                var silentRequest = Client.AcquireTokenSilent(ApiScopes, accounts.FirstOrDefault());
+                return await silentRequest.ExecuteAsync(cancelToken);
             }
             catch (MsalUiRequiredException)
             {
@@ -231,9 +231,9 @@ namespace Alnolix.Authorization.AuthLib.Authentication
             return _localStorage.LoadBytes(true, false);
         }
 
-        private static void SaveMsalV3TokenCache(byte[] token)
+        private static void SaveMsalV3TokenCache(byte[] tokenCache)
         {
-            _localStorage.SaveBytes(token, false);
+            _localStorage.SaveBytes(tokenCache, false);
         }
 
         #endregion

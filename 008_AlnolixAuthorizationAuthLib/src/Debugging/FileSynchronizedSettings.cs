@@ -83,9 +83,9 @@ namespace Alnolix.Authorization.AuthLib.Debugging
 		{
 			if (File.Exists(_watchedFile))
 			{
-				var s = await DelayFileRead();
+				var strSettings = await DelayFileRead();
 
-				lock (_populateLock) Newtonsoft.Json.JsonConvert.PopulateObject(s, Current);
+				lock (_populateLock) Newtonsoft.Json.JsonConvert.PopulateObject(strSettings, Current);
 				return true;
 			}
 
