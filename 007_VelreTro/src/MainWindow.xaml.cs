@@ -99,7 +99,7 @@ namespace VelreTro
                         // Update channels stay hidden from regular users unless dev mode is on or
                         // the saved channel is already past the first two enum values, so a user
                         // already on such a channel can still see and change it.
-                        _model.ShowDevUpdateChannels = FileSynchronizedSettings<DebugSettings>.Current.IsDevMode || (int) LauncherSettings.Current.AutoUpdatesChannel > 1;
+                        _model.ShowDevUpdateChannels = FileSynchronizedSettings<DebugSettings>.Current.IsDevMode || LauncherSettings.Current.AutoUpdatesChannel > UpdateChannels.TechnicalSupport;
                         _model.UpdateFixedIdStatus();
 
                         log("api client");
@@ -108,7 +108,7 @@ namespace VelreTro
                         _apiClient = new AuthApiClient($"{App.Instance.Name} {App.Instance.Version}", App.Instance.CommandLineOptions.UseStagingServices, App.Instance.CommandLineOptions.StagingApiAddress, AppUtils.GetHttpClient());
                         // User messages can arrive off the UI thread, so the message box is
                         // marshalled through the dispatcher.
-                        _apiClient.OnUserMessageReceived += (s, e) => Dispatcher.Invoke(() => MessageBox.Show(e, "User Message", MessageBoxButton.OK, MessageBoxImage.Information));
+                        _apiClient.OnUserMessageReceived += (s, message) => Dispatcher.Invoke(() => MessageBox.Show(message, "User Message", MessageBoxButton.OK, MessageBoxImage.Information));
                         _model.RegisterConnectionClient(_apiClient);
 
                         log("files updater");
@@ -568,7 +568,7 @@ namespace VelreTro
                 // timeout only applies to an abandoned browser window, not to processing the callback or showing error pages
                 // no low timeout because some sites take a while to load
                 // (also, if they use passwordless sign-in, they might need to dig the email confirmation and all that...)
-                using (_operationCancellation = new CancellationTokenSource(TimeSpan.FromMinutes(AppUtils.AdjustTimeot(5, 10))))
+                using (_operationCancellation = new CancellationTokenSource(TimeSpan.FromMinutes(AppUtils.AdjustTimeout(5, 10))))
                 {
                     StartOperation(true, "Waiting for browser to confirm your sign in...");
                     await UserAuthentication.SignIn(new WindowInteropHelper(this).Handle, _operationCancellation.Token);
@@ -688,7 +688,7 @@ namespace VelreTro
                     _model.GetAppsTryAgainText = "";
 
                     // where timeout isn't really possible, the cancellation token is only useful for offline checks
-                    using (_operationCancellation = new CancellationTokenSource(TimeSpan.FromMinutes(AppUtils.AdjustTimeot(1, 10))))
+                    using (_operationCancellation = new CancellationTokenSource(TimeSpan.FromMinutes(AppUtils.AdjustTimeout(1, 10))))
                     {
                         StartOperation(false, "Checking user status...");
                         // IsSignedIn is read from the model right after this call, so the auth
@@ -704,7 +704,7 @@ namespace VelreTro
                         // the possibly slow application load.
                         AppUtils.ForceUpdateUI();
 
-                        using (_operationCancellation = new CancellationTokenSource(TimeSpan.FromMinutes(AppUtils.AdjustTimeot(2, 10))))
+                        using (_operationCancellation = new CancellationTokenSource(TimeSpan.FromMinutes(AppUtils.AdjustTimeout(2, 10))))
                         {
                             StartOperation(false, "Loading user applications...");
                             await UpdateApplications(_operationCancellation.Token);
@@ -1087,7 +1087,7 @@ namespace VelreTro
             if (result != null)
                 return new GetUserApplicationsWrapper()
                 {
-                    Applications = result?.Applications,
+                    Applications = result.Applications,
                     Buckets = result.Buckets,
                     IsOffline = isOffline,
                 };
@@ -1998,7 +1998,7 @@ namespace VelreTro
         private void OpenPackageWebsite_Click(object sender, RoutedEventArgs e)
         {
             var button = e.Source as Button;
-            Process.Start(new ProcessStartInfo(((FrameworkElement)button!).Tag!.ToString()) { UseShellExecute = true });
+            Process.Start(new ProcessStartInfo(button!.Tag!.ToString()) { UseShellExecute = true });
             e.Handled = true;
         }
 
@@ -2124,8 +2124,8 @@ namespace VelreTro
         {
             try
             {
-                var appVM = (sender as MenuItem)?.DataContext as AppAddon;
-                Process.Start(new ProcessStartInfo(LocalFolders.GetBucketFolder(new BucketKey(appVM.BucketId, appVM.Version, BucketTypes.Addon))) { UseShellExecute = true });
+                var addon = (sender as MenuItem)?.DataContext as AppAddon;
+                Process.Start(new ProcessStartInfo(LocalFolders.GetBucketFolder(new BucketKey(addon.BucketId, addon.Version, BucketTypes.Addon))) { UseShellExecute = true });
             }
             catch (Exception ex)
             {

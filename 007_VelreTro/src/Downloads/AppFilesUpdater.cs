@@ -170,7 +170,7 @@ namespace VelreTro.Downloads
             }
             catch (Exception ex)
             {
-                AppUtils.LogAndShowError(ex, "Deleting unlisted files"); ;
+                AppUtils.LogAndShowError(ex, "Deleting unlisted files");
             }
         }
 
@@ -330,9 +330,7 @@ namespace VelreTro.Downloads
             // folders is missing.
             folders.AddRange(appVM.AddonBuckets.Select(b => LocalFolders.GetBucketFolder(b)));
 
-            var files = folders.SelectMany(f => Directory.GetFiles(f, "*", SearchOption.AllDirectories));
-
-            return files;
+            return folders.SelectMany(f => Directory.GetFiles(f, "*", SearchOption.AllDirectories));
         }
 
         Dictionary<BucketKey, Bucket> _buckets;

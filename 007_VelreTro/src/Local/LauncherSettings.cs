@@ -408,15 +408,15 @@ namespace VelreTro.Local
 			}
 		}
 
-		private bool _useLowecaseProfileName = true;
+		private bool _useLowercaseProfileName = true;
 		public bool UseLowercaseProfileName
 		{
-			get => _useLowecaseProfileName;
+			get => _useLowercaseProfileName;
 			set
 			{
-				if (_useLowecaseProfileName != value)
+				if (_useLowercaseProfileName != value)
 				{
-					_useLowecaseProfileName = value;
+					_useLowercaseProfileName = value;
 					Notify(nameof(UseLowercaseProfileName));
 				}
 			}

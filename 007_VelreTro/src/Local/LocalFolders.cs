@@ -107,7 +107,7 @@ namespace VelreTro.Local
             try
             {
                 Log.Instance.Write("deleting old log files");
-                foreach (var logFilePath in Directory.GetFiles(Logs, "*.log.txt", SearchOption.TopDirectoryOnly).ToArray())
+                foreach (var logFilePath in Directory.GetFiles(Logs, "*.log.txt", SearchOption.TopDirectoryOnly))
                 {
                     // Each file has its own try, so one locked log does not stop deleting the
                     // rest.

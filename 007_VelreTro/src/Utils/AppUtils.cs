@@ -89,11 +89,11 @@ namespace VelreTro.Utils
 
       // The total timeout is 300 seconds, or 3000 seconds when extended timeouts are on, since the
       // default factor is 10.
-      httpClient.Timeout = TimeSpan.FromSeconds(AdjustTimeot(300));
+      httpClient.Timeout = TimeSpan.FromSeconds(AdjustTimeout(300));
       return httpClient;
     }
 
-    public static double AdjustTimeot(double value, double factor = 10)
+    public static double AdjustTimeout(double value, double factor = 10)
     {
       if (LauncherSettings.Current.ExtendConnectionTimeouts)
       {

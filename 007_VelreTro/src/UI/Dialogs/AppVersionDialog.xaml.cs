@@ -350,7 +350,7 @@ namespace VelreTro.UI.Dialogs
 
         private class ViewModel : INotifyPropertyChanged
         {
-            private AppViewModel _application;
+            private AppViewModel _appVM;
             private IEnumerable<VersionItem> _availableVersions = Enumerable.Empty<VersionItem>();
             private bool _remoteVersionsNotAvailable;
             private bool _isRunningOperation;
@@ -360,12 +360,12 @@ namespace VelreTro.UI.Dialogs
 
             public AppViewModel AppVM
             {
-                get => _application;
+                get => _appVM;
                 set
                 {
-                    if (!ReferenceEquals(_application, value))
+                    if (!ReferenceEquals(_appVM, value))
                     {
-                        _application = value;
+                        _appVM = value;
                         Notify(nameof(AppVM));
                     }
                 }
@@ -426,14 +426,14 @@ namespace VelreTro.UI.Dialogs
             }
 
             /// <summary>
-            /// The ternary binds loosest, so an item is hidden when it is not selected and either
-            /// it is unlocked while ShowOnlyLocked is on, or it has a suffix while dev mode is off.
+            /// An item is hidden when it is not selected and either it is unlocked while
+            /// ShowOnlyLocked is on, or it has a suffix while dev mode is off.
             /// For example, an unselected suffixed version stays visible only in dev mode, and the
             /// selected item is always kept.
             /// </summary>
             public IEnumerable<VersionItem> VisibleVersions => AvailableVersions?.Where(v =>
-                v.IsSelected || (ShowOnlyLocked && !v.IsLocked
-                    || !FileSynchronizedSettings<DebugSettings>.Current.IsDevMode && v.Value.HasSuffix ? false : true));
+                v.IsSelected || !(ShowOnlyLocked && !v.IsLocked
+                    || !FileSynchronizedSettings<DebugSettings>.Current.IsDevMode && v.Value.HasSuffix));
 
             public void FireVisibleVersionsChanged()
             {

@@ -120,7 +120,7 @@ namespace VelreTro.UI.Dialogs
 
 				var existingFolder = LocalFolders.IsValidDownloadsDirSetting(Local.LauncherSettings.Current)
 					? LocalFolders.ResolveDownloadsDirSetting(Local.LauncherSettings.Current)
-					: (string)null;
+					: null;
 
 				if (_model.UseDefault)
 				{

@@ -264,7 +264,7 @@ public class AppViewModel: INotifyPropertyChanged, IDisposable
     public IEnumerable<AppVersion> GetAllLockedAppVersions()
     {
         var bucketFolder = LocalFolders.GetBucketFolder(AppBucket);
-        var currentVersion = LocalFolders.GetBucketCurrentFolder(AppBucket);
+        var currentFolder = LocalFolders.GetBucketCurrentFolder(AppBucket);
         
         // The directory is listed lazily, on the first MoveNext. A missing bucket folder throws at
         // that point, not when this method is called.
@@ -272,7 +272,7 @@ public class AppViewModel: INotifyPropertyChanged, IDisposable
         {
             // This is a plain string comparison, so both paths must come from LocalFolders in the
             // same form for the current folder to be skipped.
-            if (versionFolder == currentVersion) continue;
+            if (versionFolder == currentFolder) continue;
 
             // Folders whose names don't parse as a version are logged and skipped rather than
             // failing the whole listing.

@@ -412,7 +412,7 @@ namespace VelreTro.UI.ViewModel
 
         private string GetConnectionStatusString(string trueText, string falseText, string separator)
         {
-            Dictionary<string, bool> x = new Dictionary<string, bool>
+            Dictionary<string, bool> statuses = new Dictionary<string, bool>
             {
                 { "Auth", UserAuthentication.Status != AuthenticationStatuses.Offline },
                 { "Apps", !_isShowingCachedApps }
@@ -421,13 +421,13 @@ namespace VelreTro.UI.ViewModel
             {
                 // Adding a duplicate key throws, so each client's ConnectionName must be unique
                 // and must not be "Auth" or "Apps". The same client must not be registered twice.
-                x.Add(client.ConnectionName, !client.LastCallFailed);
+                statuses.Add(client.ConnectionName, !client.LastCallFailed);
             }
 
             // For example, ConnectionStatusText gives "Auth:+ Apps:- Sync:+" and
             // ConnectionStatusSymbols gives the same entries with symbols, one per line.
             return string.Join(separator,
-                x.Select(x => x.Key + ":" + (x.Value ? trueText : falseText))
+                statuses.Select(x => x.Key + ":" + (x.Value ? trueText : falseText))
             );
         }
 
